@@ -13,13 +13,13 @@ public static class ActionClassifier
 
     // Verbs of COMMITTING a change, as standalone words ("sil" must not match "silent", "pay" must not match
     // "display").
-    private static readonly Regex CommitWords = new(@"(?<![\p{L}\p{N}])(kaydet\p{L}*|gönder|sil|onayla|öde|aktar|yayınla|kapat|save|send|delete|submit|pay|confirm|publish|close)(?![\p{L}\p{N}])", Regex.Compiled | Regex.CultureInvariant);
+    private static readonly Regex CommitWords = new(@"(?<![\p{L}\p{N}])(kaydet\p{L}*|gönder|sil|onayla|öde|aktar|yayınla|kapat|save|send|delete|submit|pay|confirm|publish|close)(?![\p{L}\p{N}])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     // Common dialog answer captions: gated in dialogs even when the control type is only Text.
-    private static readonly Regex DialogAnswer = new(@"^\s*(tamam|evet|hayır|ok|yes|no)\s*$", Regex.Compiled | Regex.CultureInvariant);
+    private static readonly Regex DialogAnswer = new(@"^\s*(tamam|evet|hayır|ok|yes|no)\s*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     // Decline / abort captions: dialog buttons with these names are not gated.
-    private static readonly Regex CancelWords = new(@"^\s*(iptal|vazgeç|cancel)\s*$", Regex.Compiled | Regex.CultureInvariant);
+    private static readonly Regex CancelWords = new(@"^\s*(iptal|vazgeç|cancel)\s*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly HashSet<string> ButtonTypes = new(StringComparer.Ordinal) { "Button", "SplitButton" };
 

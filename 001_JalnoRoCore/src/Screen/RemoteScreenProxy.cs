@@ -74,7 +74,7 @@ public sealed class RemoteScreenProxy : IDisposable
         _token = ScreenToken.New();
         _pipe = ScreenProtocol.NewPipeName();
         _ = Task.Run(AcceptLoop);
-        return new ScreenSessionInfo(_token, _pipe, _mcpExe, _targetLabel, Environment.ProcessId, RemoteMode: true);
+        return new ScreenSessionInfo(_token, _pipe, _mcpExe, _targetLabel, Environment.ProcessId, Remote: true);
     }
 
     /// <summary>İstemciden gelen çağrı sonucu: kimlikler eşleşir ve çağrı

@@ -128,7 +128,7 @@ public static class ScreenText
     /// <summary>A chord that commits/submits text (Enter, Delete, Ctrl+S).</summary>
     public static bool IsCommitChord(KeyChord c) =>
         c.Key is 0x0D or 0x2E            // Enter, Delete
-            || (c.Key == 0x53 && c.Modifiers.Contains(0x11)); // Ctrl+S
+            || (c.Key == 0x53 && c.Modifiers.Contains((ushort)0x11)); // Ctrl+S
 
     /// <summary>
     /// True if any chord in the sequence commits, not only the last.
@@ -140,7 +140,7 @@ public static class ScreenText
     /// treats as the physical Alt press that toggles the menu bar. Menu bars
     /// are alt-activated: their key hints won't appear unless Alt is held.</summary>
     public static bool IsAltChord(KeyChord c) =>
-        c.Key == 0x12 || c.Key == 0x79 || c.Modifiers.Contains(0x12);
+        c.Key == 0x12 || c.Key == 0x79 || c.Modifiers.Contains((ushort)0x12);
 
     /// <summary>Keys a press chord may end with: Enter, Space or an Alt
     /// chord.</summary>

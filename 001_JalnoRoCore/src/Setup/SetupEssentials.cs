@@ -204,7 +204,7 @@ public static class WebView2Installer
             log?.Report("WebView2 Runtime indiriliyor…");
             await Http.DownloadFileAsync(http, BootstrapperUrl, file, progress, ct);
             log?.Report("WebView2 Runtime sessiz kuruluyor…");
-            var result = await ProcessRunner.RunAsync(file, new[] { "/silent", "/install" }, workingDirectory: null, environment: null,
+            var result = await ProcessRunner.RunAsync(file, new[] { "/silent", "/install" }, cwd: null, env: null,
                 timeout: TimeSpan.FromMinutes(10), ct: ct);
             // A non-zero exit code is tolerated when the runtime is nonetheless detected
             // afterwards.

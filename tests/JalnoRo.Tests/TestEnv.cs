@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JalnoRo.Tests;
+
+/// <summary>Gives the whole test run its own data folder, so tests never touch a real installation.</summary>
+public static class TestEnv
+{
+    public static string DataDir { get; } = Path.Combine(Path.GetTempPath(), "jalnoro-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    public static void Init()
+    {
+        Directory.CreateDirectory(DataDir);
+        Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", DataDir);
+    }
+
+    /// <summary>The checkout's root folder (where JalnoRo.sln is).</summary>
+    public static string RepoRoot
+    {
+        get
+        {
+            var d = new DirectoryInfo(AppContext.BaseDirectory);
+            while (d is not null && !File.Exists(Path.Combine(d.FullName, "JalnoRo.sln"))) d = d.Parent;
+            return d?.FullName ?? throw new InvalidOperationException("JalnoRo.sln bulunamadı");
+        }
+    }
+}
