@@ -13,7 +13,7 @@ public sealed class TeamMember
 }
 
 /// <summary>v1.13.0: Bu cihazın ekip görünürlüğü (yalnızca kendi + izin verenler).</summary>
-public sealed class TeamAccess
+public sealed class TeamAccess : ISessionAccess
 {
     public string Self { get; set; } = "";
     public bool All { get; set; }
