@@ -485,8 +485,10 @@ internal sealed class MacHost : IDisposable
         // after an earlier "needSubscription" reply.
         if (Json.Num(a, "subscriptionId") is { } sid && sid > 0) body["subscription_id"] = (long)sid;
 
+        // JALNORO_RELAY_URL (http loopback only) points tests and local runs at a relay on this machine.
+        var relay = JalnoRo.Core.Update.UpdateService.LoopbackSetting("JALNORO_RELAY_URL") ?? DefaultRelayUrl;
         JsonNode node;
-        try { node = await RelayClient.LoginAsync(DefaultRelayUrl, body, _cts.Token); }
+        try { node = await RelayClient.LoginAsync(relay, body, _cts.Token); }
         catch (RelayException ex) { throw new InvalidOperationException(ex.Message); }
         catch (Exception ex) { throw new InvalidOperationException("Sunucuya bağlanılamadı: " + ex.Message); }
 
@@ -520,7 +522,7 @@ internal sealed class MacHost : IDisposable
         AppSettings.SetAgentToken(agentToken);
         SettingsStore.Update(x =>
         {
-            x.RelayUrl = DefaultRelayUrl;
+            x.RelayUrl = relay;
             x.DeviceId = deviceId;
             x.DeviceName = Json.Str(body, "name") ?? Environment.MachineName;
             x.AccountEmail = Json.Str(node["account"], "email") ?? email;

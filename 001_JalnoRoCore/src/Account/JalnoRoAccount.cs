@@ -60,10 +60,12 @@ public static class JalnoRoAccount
         long? subscriptionId, string deviceName, string appVersion, CancellationToken ct = default)
     {
         var s = SettingsStore.Load();
-        var relay = string.IsNullOrWhiteSpace(s.RelayUrl) ? DefaultRelayUrl : s.RelayUrl;
+        // JALNORO_RELAY_URL (http loopback only) points tests and local runs at a relay on this machine.
+        var local = UpdateService.LoopbackSetting("JALNORO_RELAY_URL");
+        var relay = local ?? (string.IsNullOrWhiteSpace(s.RelayUrl) ? DefaultRelayUrl : s.RelayUrl);
         // A stored relay that fails the trust check is replaced by the default here, and that
         // default is what gets persisted after a successful login.
-        if (!UpdateService.IsTrustedUrl(relay)) relay = DefaultRelayUrl; // güvenilmeyen relay adresi varsayılana döner
+        if (local is null && !UpdateService.IsTrustedUrl(relay)) relay = DefaultRelayUrl; // güvenilmeyen relay adresi varsayılana döner
 
         // Öncül doğrulama: e-posta ve şifre boş mu, uzunluk limitleri aşılmış mı?
         if (string.IsNullOrWhiteSpace(email) || email.Length > 190 || password.Length == 0 || password.Length > 256)

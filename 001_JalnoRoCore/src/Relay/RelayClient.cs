@@ -205,7 +205,10 @@ public sealed class RelayClient : IDisposable
         return await ReadAsync(resp, ct);
     }
 
-    /// <summary>The JSON body; 4xx/5xx or a body that is not JSON → RelayException "…(status): detail".</summary>
+    /// <summary>
+    /// The JSON body (null when empty). 4xx/5xx, or a body that is not JSON, → RelayException
+    /// "…(status): detail"; an error without a JSON body is NotJson.
+    /// </summary>
     static async Task<JsonNode?> ReadAsync(HttpResponseMessage resp, CancellationToken ct)
     {
         var text = await resp.Content.ReadAsStringAsync(ct);
@@ -215,7 +218,7 @@ public sealed class RelayClient : IDisposable
         try { if (!string.IsNullOrWhiteSpace(text)) node = JsonNode.Parse(text); }
         catch (JsonException) { isJson = false; }
         if (status < 400 && isJson) return node;
-        var detail = isJson ? Json.Str(node, "error") ?? Json.Str(node, "message") ?? resp.ReasonPhrase : Json.Clip(text.Trim(), 200);
-        throw new RelayException(status, $"Aracı sunucu ({status}): {detail}") { NotJson = !isJson };
+        var detail = Json.Str(node, "error") ?? Json.Str(node, "message") ?? (text.Trim().Length > 0 ? Json.Clip(text.Trim(), 200) : resp.ReasonPhrase);
+        throw new RelayException(status, $"Aracı sunucu ({status}): {detail}") { NotJson = !isJson || node is null };
     }
 }

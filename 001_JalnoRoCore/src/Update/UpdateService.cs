@@ -37,13 +37,23 @@ public static class UpdateService
     public static bool IsTrustedUrl(string? url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps && AllowedHosts.Contains(u.Host, StringComparer.OrdinalIgnoreCase);
 
+    // Testlerde HTTPS zorunluluğu sunucuya erişimi imkansızlaştırır: JALNORO_UPDATE_MANIFEST /
+    // JALNORO_RELAY_URL yalnızca http loopback (127.0.0.1, localhost, [::1]) olabilir.
+    public static bool IsLoopback(string? url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttp && u.IsLoopback;
+
+    /// <summary>The environment variable's value when it is an http loopback address, else null.</summary>
+    public static string? LoopbackSetting(string variable) =>
+        Environment.GetEnvironmentVariable(variable) is { } v && IsLoopback(v) ? v : null;
+
     /// <summary>Null: güncelleme yok / çevrimdışı (sessizce atla).</summary>
     public static async Task<UpdateInfo?> CheckAsync(string currentVersion, CancellationToken ct = default)
     {
-        var url = ManifestUrl(SettingsStore.Load());
+        var test = LoopbackSetting("JALNORO_UPDATE_MANIFEST");
+        var url = test ?? ManifestUrl(SettingsStore.Load());
         // The relay setting can point anywhere, so the derived manifest URL is checked before any
         // request goes out.
-        if (!IsTrustedUrl(url)) throw new InvalidOperationException("Güncelleme adresi güvenilir değil.");
+        if (test is null && !IsTrustedUrl(url)) throw new InvalidOperationException("Güncelleme adresi güvenilir değil.");
         using var http = Http.Create(TimeSpan.FromSeconds(30));
         using var resp = await http.GetAsync(url, ct);
         if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) return null; // sunucuda manifest yok
@@ -63,7 +73,7 @@ public static class UpdateService
         var sha = (Json.Str(installer, "sha256") ?? "").ToLowerInvariant();
         // A 64-character hex string is the length of a SHA-256 digest. Lower-casing it here
         // matches the lower-case hash computed at install time.
-        if (!IsTrustedUrl(dlUrl) || sha.Length != 64) throw new InvalidOperationException("Güncelleme manifesti geçersiz.");
+        if (!(IsTrustedUrl(dlUrl) || (test is not null && IsLoopback(dlUrl))) || sha.Length != 64) throw new InvalidOperationException("Güncelleme manifesti geçersiz.");
 
         var cur = ParseVersion(currentVersion);
         var available = ParseVersion(latest) > cur;
