@@ -114,8 +114,8 @@ public static class ContentStore
         try
         {
             // A missing, unreadable or malformed meta.json yields null rather than an exception,
-            // so List simply skips that folder.
-            return File.Exists(fp) ? ContentMeta.FromJson(JsonNode.Parse(File.ReadAllText(fp))) : null;
+            // so List simply skips that folder; so does one that names another uid (a copied folder).
+            return File.Exists(fp) && ContentMeta.FromJson(JsonNode.Parse(File.ReadAllText(fp))) is { } m && m.Uid == uid ? m : null;
         }
         catch
         {
