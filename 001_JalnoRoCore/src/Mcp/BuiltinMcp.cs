@@ -822,7 +822,7 @@ public static partial class BuiltinMcp
 
         // Only the state part of the team load is used. It may be null, in which case there is no
         // default owner.
-        var team = TeamStore.Load().state;
+        var team = TeamStore.Load().access;
         // Without an owner from the environment, the team's default owner is used. When the owner
         // is that default, CanSee gets "all" set to true.
         if (string.IsNullOrWhiteSpace(owner)) owner = team?.DefaultOwner;
@@ -846,7 +846,7 @@ public static partial class BuiltinMcp
                 CardStore.Delete(card.Uid);
                 return Text($"Kart silindi: {card.Title}. Saatte ve telefonda bir sonraki yenilemede kaybolur.");
             }
-            default:
+            default: {
                 CardDef? existing = null;
                 if (!string.IsNullOrWhiteSpace(Json.Str(a, "id")))
                 {
@@ -896,6 +896,7 @@ public static partial class BuiltinMcp
             return Text($"Kart {(existing is null ? "oluşturuldu" : "güncellendi")}: #{card.Uid} · {card.Title} · {card.Template} · {Math.Max(1, card.RefreshSec / 60)} dk'da bir yenilenir. " +
                        $"İlk değer: {run.Value!.ToJsonString()}. Kullanıcıya değeri söyle; kart saatte ve telefonda \"jalnoRo → Saat ve kartlar\" altında görünür, " +
                        "kullanıcı oradan elle de güncelleyebilir.");
+            }
         }
     }
 
