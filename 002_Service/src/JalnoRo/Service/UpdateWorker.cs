@@ -141,7 +141,7 @@ public sealed class UpdateWorker : BackgroundService
         }
 
         Log.Info($"Yapay zeka motoru güncelleniyor: {installed ?? "?"} → {latest}");
-        var version = await ClaudeCliInstaller.InstallAsync(cfg.CliChannel, ct: ct);
+        var version = await ClaudeCliInstaller.InstallAsync(cfg.CliChannel, null, null, ct);
         Log.Info($"Yapay zeka motoru güncellendi: {version}");
         return EngineInterval;
     }
@@ -257,7 +257,7 @@ public sealed class UpdateWorker : BackgroundService
             if (terminalSessions.Count > 0)
                 await WaitAppsClosedAsync(TimeSpan.FromSeconds(20), ct);
 
-            using var p = UpdateService.RunInstaller(path, info.Sha256, silent: false);
+            using var p = UpdateService.RunInstaller(path, info.Sha256, elevate: false, relaunch: false);
             if (p is null) throw new InvalidOperationException("Kurulum başlatılamadı.");
             // The installer wait is capped at 20 minutes; a timeout throws and goes through the
             // same error path, which reopens apps with the old version.
