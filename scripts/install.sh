@@ -3,3 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet restore JalnoRo.sln
+# Mac client window on Linux (Photino.NET): WebKitGTK under Xvfb, screenshot tools, and what
+# 003_JalnoRoMac/linux/photino-compat.sh needs to make Photino.Native load on Debian 12.
+apt-get update -qq
+DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libwebkit2gtk-4.1-0 libgtk-3-0 libnotify4 \
+  xvfb xauth x11-apps imagemagick gcc libc6-dev binutils patchelf >/dev/null
