@@ -171,7 +171,8 @@ public sealed class RemoteChat : IDisposable
                 if (status != _lostStatus)
                 {
                     _lostStatus = status;
-                    _emit("remote.lost", null, new JsonObject { ["status"] = status, ["message"] = LastError });
+                    // A double, so Json.Num reads it back (MacHost checks for 426).
+                    _emit("remote.lost", null, new JsonObject { ["status"] = (double)status, ["message"] = LastError });
                 }
                 checkedAt = DateTime.MinValue;
                 try { await Task.Delay(status >= 400 && status < 500 ? 30_000 : 3_000, ct); } catch { break; }
