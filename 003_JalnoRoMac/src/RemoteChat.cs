@@ -48,11 +48,11 @@ public sealed class RemoteChat : IDisposable
     {
         var r = await CommandAsync("conv_list", new JsonObject());
         if (r?["disk"] is JsonNode disk) Disk = disk.DeepClone();
-        return FileUrls(r?["conversations"]) as JsonArray ?? new JsonArray();
+        return FileUrls(r?["conversations"]?.DeepClone()) as JsonArray ?? new JsonArray();
     }
 
     public async Task<JsonNode?> GetAsync(string conversationId)
-        => FileUrls((await CommandAsync("conv_get", null, conversationId))?["conversation"]);
+        => FileUrls((await CommandAsync("conv_get", null, conversationId))?["conversation"]?.DeepClone());
 
     /// <summary>Uploads the attachments, starts the turn on the server and returns its conversation id.</summary>
     public async Task<string?> SendAsync(string? conversationId, string text, List<string> attachmentPaths, string? model, string? clientRef)

@@ -59,6 +59,14 @@ public sealed class MacWindow : IDisposable
         return Wait(m => Json.Num(m, "replyTo") == id);
     }
 
+    /// <summary>The data of a successful reply.</summary>
+    public JsonNode? Data(string cmd, JsonObject? args = null)
+    {
+        var r = Ask(cmd, args);
+        Assert.True(Json.Bool(r, "ok"), Json.Str(r, "error"));
+        return r["data"];
+    }
+
     /// <summary>The first posted message (reply or event) that matches, waiting up to 30 s.</summary>
     public JsonNode Wait(Func<JsonNode, bool> match)
     {
@@ -171,8 +179,7 @@ public class MacTests : IClassFixture<MacWindow>
         var email = RelayStubHost.AddAccount();
         RelayStubHost.Pay(email);
         var srv = await FakeServer.StartAsync(email);
-        var r = _mac.Ask("signIn", new JsonObject { ["email"] = email, ["password"] = RelayStubHost.Password });
-        Assert.True(Json.Bool(r, "ok"), Json.Str(r, "error"));
+        _mac.Data("signIn", new JsonObject { ["email"] = email, ["password"] = RelayStubHost.Password });
         return srv;
     }
 
@@ -187,8 +194,8 @@ public class MacTests : IClassFixture<MacWindow>
     public void An_unpaid_account_shows_the_relay_reason()
     {
         var email = RelayStubHost.AddAccount();
-        Assert.True(Json.Bool(_mac.Ask("signIn", new JsonObject { ["email"] = email, ["password"] = RelayStubHost.Password })["data"], "ok"));
-        var auth = _mac.Ask("getStatus")["data"]!["auth"];
+        Assert.True(Json.Bool(_mac.Data("signIn", new JsonObject { ["email"] = email, ["password"] = RelayStubHost.Password }), "ok"));
+        var auth = _mac.Data("getStatus")!["auth"];
         Assert.False(Json.Bool(auth, "loggedIn"));
         Assert.Contains("ödemesi yapılmadı", Json.Str(auth, "detail"));
     }
@@ -197,18 +204,18 @@ public class MacTests : IClassFixture<MacWindow>
     public async Task Servers_are_listed_and_one_is_selected()
     {
         using var srv = await SignedInAsync();
-        var list = _mac.Ask("getServers")["data"]!.AsArray();
+        var list = _mac.Data("getServers")!.AsArray();
         Assert.Contains(list, s => Json.Str(s, "id") == srv.Id && Json.Bool(s, "online"));
         Assert.Equal("Sunucu bulunamadı. Listeyi yenileyin.", Json.Str(_mac.Ask("selectServer", new JsonObject { ["id"] = "yok" }), "error"));
-        Assert.True(Json.Bool(_mac.Ask("selectServer", new JsonObject { ["id"] = srv.Id })["data"], "selected"));
-        Assert.Equal("c1", Json.Str(_mac.Ask("listConversations")["data"]![0], "id"));
+        Assert.True(Json.Bool(_mac.Data("selectServer", new JsonObject { ["id"] = srv.Id }), "selected"));
+        Assert.Equal("c1", Json.Str(_mac.Data("listConversations")![0], "id"));
     }
 
     [Fact]
     public async Task A_message_is_sent_and_the_streamed_reply_and_its_file_come_back()
     {
         using var srv = await SignedInAsync();
-        Assert.True(Json.Bool(_mac.Ask("send", new JsonObject { ["text"] = "Merhaba", ["clientRef"] = "r1" }), "ok"));
+        _mac.Data("send", new JsonObject { ["text"] = "Merhaba", ["clientRef"] = "r1" });
         Assert.Equal("r1", Json.Str(_mac.Event("turn.started")["data"], "clientRef"));
         var text = Json.Str(_mac.Event("text.delta")["data"], "text") + Json.Str(_mac.Event("text.delta")["data"], "text");
         Assert.Equal("Merhaba", text);
@@ -223,9 +230,9 @@ public class MacTests : IClassFixture<MacWindow>
     public async Task A_conversation_is_renamed_and_deleted_and_server_errors_reach_the_page()
     {
         using var srv = await SignedInAsync();
-        Assert.True(Json.Bool(_mac.Ask("renameConversation", new JsonObject { ["id"] = "c1", ["title"] = "Yeni ad" }), "ok"));
+        _mac.Data("renameConversation", new JsonObject { ["id"] = "c1", ["title"] = "Yeni ad" });
         Assert.Equal("Yeni ad", Json.Str(srv.Command("conv_rename").Payload, "title"));
-        Assert.True(Json.Bool(_mac.Ask("deleteConversation", new JsonObject { ["id"] = "c1" }), "ok"));
+        _mac.Data("deleteConversation", new JsonObject { ["id"] = "c1" });
         Assert.Equal("c1", Json.Str(srv.Command("conv_delete").Payload, "conversation_id"));
         Assert.Equal("Sohbet bulunamadı.", Json.Str(_mac.Ask("getConversation", new JsonObject { ["id"] = "c9" }), "error"));
     }
@@ -238,7 +245,7 @@ public class MacTests : IClassFixture<MacWindow>
             ["channel"] = "mac-stable", ["version"] = "9.1.0", ["notes"] = "Yenilikler", ["file_name"] = "jalnoRo-9.1.0.dmg", ["data"] = "ZG1n",
         });
         Environment.SetEnvironmentVariable("JALNORO_UPDATE_MANIFEST", RelayStubHost.BaseUrl + "/jalnoro/update.php?channel=mac-stable");
-        var u = _mac.Ask("checkUpdate")["data"];
+        var u = _mac.Data("checkUpdate");
         Assert.Equal(("9.1.0", "Yenilikler"), (Json.Str(u, "latest"), Json.Str(u, "notes")));
         Assert.Equal("9.1.0", Json.Str(_mac.Event("update.available")["data"], "latest"));
     }
