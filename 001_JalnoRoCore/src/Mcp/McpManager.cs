@@ -553,7 +553,7 @@ public static class McpManager
     /// Tur için MCP yapılandırma dosyasını geçici klasöre yazar; dosya yolunu ve kullanılabilen
     /// sunucuların adlarını döndürür (hiç sunucu yoksa yol null).
     /// </summary>
-    public static (string?, List<string>) BuildTurnConfig(AppSettings s, string? owner = null,
+    public static (string? ConfigPath, List<string> Servers) BuildTurnConfig(AppSettings s, string? owner = null,
         string? conversationId = null, long? analysisId = null, string? ownerToken = null,
         ScreenSessionInfo? screen = null, bool chatApproval = false)
     {
