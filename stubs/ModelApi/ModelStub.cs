@@ -1,9 +1,11 @@
 // STAND-IN, not the real model API: a tiny local answerer for POST /v1/messages so the real Claude
 // Code CLI can run offline (ANTHROPIC_BASE_URL=http://127.0.0.1:PORT, any ANTHROPIC_API_KEY).
-// Rules: the reply is computed from the request's last user text. When that text names one of the
+// Rules: the reply is computed from the request's last user text, its first paragraph (before a
+// blank line; the app appends its own context after one). When that paragraph names one of the
 // request's tools (optionally followed by a JSON object, the tool input) the reply is that tool_use;
 // after the tool result comes back the reply is text quoting the result. Otherwise the reply echoes
-// the first paragraph of the user text: "Yankı: <line> / <line>" (nothing when it is empty).
+// that paragraph: "Yankı: <line> / <line>", plus " [N görsel]" for attached images (nothing when
+// it is empty). MCP tools the CLI only names (deferred) are first loaded through its ToolSearch tool.
 // Streams SSE when "stream" is true. MODEL_STUB_LOG=<file> appends every request to that file.
 // Start: dotnet JalnoRo.ModelStub.dll --urls http://127.0.0.1:0  (prints "Now listening on: http://127.0.0.1:PORT"); tests run it in-process.
 using System.Text.Json;
@@ -108,6 +110,8 @@ public static class ModelStub
         var prompt = users.LastOrDefault(m => !HasToolResult(m));
         var text = prompt is null ? "" : string.Join("\n", Blocks(prompt).Where(b => (string?)b["type"] == "text")
             .Select(b => (string?)b["text"] ?? "").Where(t => !t.TrimStart().StartsWith("<system-reminder>")));
+        // The user's own words: what comes before the first blank line (the app appends its context after one).
+        var first = text.Replace("\r", "").Split("\n\n")[0].Trim();
 
         // Tools sent with a schema can be called at once; MCP tools the CLI only names (deferred) are
         // loaded through its ToolSearch tool first.
@@ -116,7 +120,7 @@ public static class ModelStub
         var rest = req.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }).Replace(JsonSerializer.Serialize(text)[1..^1], "");
         var deferred = Regex.Matches(rest, @"mcp__[A-Za-z0-9_-]+").Select(m => m.Value).Where(n => !callable.Contains(n));
         var hit = callable.Concat(deferred).Distinct()
-            .Select(n => (Name: n, M: Regex.Match(text, @"(?<![\w-])" + Regex.Escape(n) + @"(?![\w-])")))
+            .Select(n => (Name: n, M: Regex.Match(first, @"(?<![\w-])" + Regex.Escape(n) + @"(?![\w-])")))
             .Where(x => x.M.Success).OrderBy(x => x.M.Index).ThenByDescending(x => x.Name.Length).FirstOrDefault();
 
         var last = users.LastOrDefault();
@@ -124,18 +128,18 @@ public static class ModelStub
         {
             var asked = messages.LastOrDefault(m => (string?)m["role"] == "assistant") is { } a
                 ? Blocks(a).LastOrDefault(b => (string?)b["type"] == "tool_use") : null;
-            if ((string?)asked?["name"] == "ToolSearch" && hit.Name is not null) return [ToolUse(hit.Name, InputAfter(text, hit.M))];
+            if ((string?)asked?["name"] == "ToolSearch" && hit.Name is not null) return [ToolUse(hit.Name, InputAfter(first, hit.M))];
             var tr = Blocks(last).First(b => (string?)b["type"] == "tool_result");
             return [Text("Araç sonucu: " + Flatten(tr["content"]).Trim())];
         }
         if (hit.Name is not null)
             return [callable.Contains(hit.Name) || !callable.Contains("ToolSearch")
-                ? ToolUse(hit.Name, InputAfter(text, hit.M))
+                ? ToolUse(hit.Name, InputAfter(first, hit.M))
                 : ToolUse("ToolSearch", new JsonObject { ["query"] = "select:" + hit.Name, ["max_results"] = 1 })];
 
         // Empty user text (only the app's context block after a blank line) gives an empty reply.
-        var first = text.Replace("\r", "").Split("\n\n")[0].Trim();
-        return first.Length == 0 ? [] : [Text("Yankı: " + string.Join(" / ", first.Split('\n').Select(l => l.Trim())))];
+        var images = prompt is null ? 0 : Blocks(prompt).Count(b => (string?)b["type"] == "image");
+        return first.Length == 0 ? [] : [Text("Yankı: " + string.Join(" / ", first.Split('\n').Select(l => l.Trim())) + (images > 0 ? $" [{images} görsel]" : ""))];
     }
 
     static JsonObject InputAfter(string text, Match m)

@@ -61,6 +61,18 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task An_attached_image_goes_to_the_model_inline()
+    {
+        await ChatFixture.ReadyAsync();
+        var png = Path.Combine(TestEnv.DataDir, "nokta.png");
+        File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
+
+        var reply = await new ChatEngine().SendAsync(null, "Bu ne?", [png]);
+
+        Assert.Equal(("done", "Yankı: Bu ne? [1 görsel]"), (reply.Status, Text(reply)));
+    }
+
+    [Fact]
     public async Task An_empty_turn_ends_done_without_blocks_under_the_default_title()
     {
         await ChatFixture.ReadyAsync();
@@ -152,6 +164,7 @@ public class ChatTests
                 engine.SendAsync(null, """{"allow": false, "reason": "muhasebe dışı"}""", []));
             Assert.EndsWith("(muhasebe dışı)", e.Message);
             Assert.Equal("muhasebe dışı", blocked);
+            // No verdict in the answer: the guard lets the request through.
             Assert.Equal("done", (await engine.SendAsync(null, "Fatura toplamı", [])).Status);
         }
         finally { SettingsStore.Update(s => s.Policy = null); }
