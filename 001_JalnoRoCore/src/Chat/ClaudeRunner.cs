@@ -64,13 +64,12 @@ public static class ClaudeRunner
         Directory.CreateDirectory(AppPaths.WorkDir);
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("Yapay zeka motoru başlatılamadı.");
         var stderr = p.StandardError.ReadToEndAsync(CancellationToken.None);
-        try { await p.StandardInput.WriteAsync(Input(req)); p.StandardInput.Close(); }
-        catch (IOException) { } // the CLI ended early; its exit code and stderr tell why
-
         // Cancellation and a stall both end the process; its stdout then closes and the loop ends.
         using var stall = new CancellationTokenSource(StallLimit);
         using var end = CancellationTokenSource.CreateLinkedTokenSource(ct, stall.Token);
         using var kill = end.Token.Register(() => { try { p.Kill(entireProcessTree: true); } catch { } });
+        try { await p.StandardInput.WriteAsync(Input(req)); p.StandardInput.Close(); }
+        catch (IOException) { } // the CLI ended early; its exit code and stderr tell why
         var sawResult = false;
         try
         {
