@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Text.Json.Nodes;
 using JalnoRo.Core;
+using JalnoRo.Core.Chat;
 using JalnoRo.Core.Relay;
 using JalnoRo.Core.Screen;
 using Xunit;
@@ -214,5 +215,69 @@ public class ScreenTests
         Assert.Equal(ScreenMcp.PanelClosed, (string?)JsonNode.Parse(output.ToString())!["result"]!["content"]![0]!["text"]);
         var node = ScreenMcp.LaunchNode("/app/jalnoRo", "p", "t", 42);
         Assert.Equal("""{"type":"stdio","command":"/app/jalnoRo","args":["--mcp-screen"],"env":{"JALNORO_SCREEN_PIPE":"p","JALNORO_SCREEN_TOKEN":"t","JALNORO_SCREEN_PID":"42"}}""", node.ToJsonString());
+    }
+
+    [Fact]
+    public async Task Remote_screen_sessions_open_for_one_turn_and_close_after_it()
+    {
+        var reg = new RemoteScreenRegistry();
+        string sid = RemoteScreenIds.NewSid(), key = RemoteScreenIds.NewKey();
+        JsonObject Payload(JsonNode? screen, bool disabled = false) => new() { ["text"] = "x", ["screen"] = screen, ["client"] = new JsonObject { ["screen_disabled"] = disabled } };
+        var screen = new JsonObject { ["sid"] = sid, ["key"] = key, ["label"] = "Excel [x]\n", ["program"] = "EXCEL" };
+        var req = RemoteScreenRegistry.Parse(Payload(screen.DeepClone()), "u1", out var err)!;
+        Assert.Equal(("Excel (x)", "EXCEL", null), (req.Label, req.Program, err));
+        Assert.Null(RemoteScreenRegistry.Parse(new JsonObject { ["screen"] = null }, "u1", out err));
+        Assert.Null(err);
+        foreach (var (payload, owner, error) in new[] { (Payload(screen.DeepClone(), true), "u1", RemoteScreenRegistry.DisabledText),
+            (Payload(screen.DeepClone()), "", RemoteScreenRegistry.InvalidText), (Payload(new JsonObject { ["sid"] = sid.ToUpperInvariant(), ["key"] = key }), "u1", RemoteScreenRegistry.InvalidText) })
+        {
+            Assert.Null(RemoteScreenRegistry.Parse(payload, owner, out err));
+            Assert.Equal(error, err);
+        }
+
+        var emitted = new List<string>();
+        RemoteScreenTurnSetup Setup(RemoteScreenRequest r) => new("conv1", "/app/jalnoRo", (type, _) => { emitted.Add(type); return Task.CompletedTask; }, null);
+        Assert.Equal("düz", await reg.RunTurnAsync("u1", new JsonObject(), Setup, info => Task.FromResult(info is null ? "düz" : "ekran")));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => reg.RunTurnAsync("u1", Payload(screen.DeepClone(), true), Setup, _ => Task.FromResult(0)));
+        var seen = await reg.RunTurnAsync("u1", Payload(screen.DeepClone()), Setup, info =>
+        {
+            Assert.Equal(1, reg.Count);
+            var result = new JsonObject { ["sid"] = sid, ["key"] = key, ["owner"] = "u1", ["call"] = RemoteScreenIds.NewCall(), ["result"] = new JsonObject { ["ok"] = true } };
+            Assert.False(reg.Complete(result) || reg.Progress(result));   // no call is waiting
+            return Task.FromResult(info!);
+        });
+        Assert.Equal(0, reg.Count);
+        Assert.Equal(("/app/jalnoRo", "Excel (x)", Environment.ProcessId, true), (seen.Exe, seen.TargetLabel, seen.Pid, seen.Remote));
+        Assert.Matches("^[0-9a-f]{64}$", seen.Token);
+
+        // A second open of the same sid replaces the first; the old lease no longer removes it.
+        var first = reg.Open("u1", req, Setup(req));
+        var second = reg.Open("u1", req, Setup(req));
+        first.Dispose();
+        Assert.Equal(1, reg.Count);
+        Assert.Equal(1, reg.CloseConversation("conv1"));
+        second.Dispose();
+        var proxy = new RemoteScreenProxy("u1", sid, key, "t", "/app/jalnoRo", (_, _) => Task.CompletedTask);
+        proxy.Start();
+        Assert.Throws<InvalidOperationException>(() => proxy.Start());
+        // The named pipe with its access list is Windows-only: here the accept loop logs and waits.
+        bool Logged() => Directory.Exists(AppPaths.LogsDir) && Directory.GetFiles(AppPaths.LogsDir).Any(f => File.ReadAllText(f).Contains("Uzak ekran borusu açılamadı: System.PlatformNotSupportedException"));
+        for (int i = 0; i < 50 && !Logged(); i++) await Task.Delay(100);
+        Assert.True(Logged());
+        proxy.Close();
+        Assert.Empty(emitted);
+
+        Assert.Equal("🖥 Ekran asistanı", RemoteScreenRegistry.Title(" \n"));
+        Assert.Equal("🖥 Excel (1)", RemoteScreenRegistry.Title("Excel\n[1]"));
+        Assert.True(RemoteScreenRegistry.IsUnstarted(new Conversation()) && !RemoteScreenRegistry.IsUnstarted(null));
+        Assert.True(RemoteScreenRegistry.IsFileId(RemoteScreenIds.NewCall()));
+        var staged = Path.Combine(TestEnv.DataDir, "shot.bin");
+        File.WriteAllBytes(staged, [0xFF, 0xD8, 0xFF, 0xE0]);
+        Assert.Equal("image/jpeg", RemoteScreenRegistry.ReadStagedImage(staged).MimeType);
+        Assert.False(File.Exists(staged));
+        File.WriteAllText(staged, "GIF89a");
+        Assert.Throws<InvalidOperationException>(() => RemoteScreenRegistry.ReadStagedImage(staged));
+        Assert.False(File.Exists(staged));
+        Assert.Equal("image/png", RemoteScreenRegistry.SniffImageMime([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]));
     }
 }
