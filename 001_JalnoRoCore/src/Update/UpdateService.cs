@@ -62,7 +62,7 @@ public static class UpdateService
         var root = System.Text.Json.Nodes.JsonNode.Parse(json);
         // Anything other than a literal JSON true in "ok" is treated as no update and returns null
         // rather than throwing.
-        if (root is null || (bool?)root["ok"] != true) return null;
+        if (root is null || root["ok"]?.GetValueKind() != System.Text.Json.JsonValueKind.True) return null;
 
         var latest = Json.Str(root, "latest_version") ?? "0";
         // When no minimum is given, the latest version becomes the minimum, so any device behind
