@@ -63,7 +63,7 @@ public class StoreTests
     }
 
     [Fact]
-    public void Update_urls_versions_and_the_installer_check()
+    public async Task Update_urls_versions_a_manifest_without_ok_and_the_installer_check()
     {
         Assert.Equal(new Version(1, 2, 0, 0), UpdateService.ParseVersion("1.2"));
         Assert.Equal(new Version(0, 0, 0, 0), UpdateService.ParseVersion("x"));
@@ -72,6 +72,12 @@ public class StoreTests
         Assert.Equal("https://cdn.updates.example/jalnoro/update.php?channel=stable",
             UpdateService.ManifestUrl(new AppSettings { RelayUrl = "https://cdn.updates.example/jalnoro/relay.php" }));
         Assert.Equal("https://www.updates.example/jalnoro/update.php?channel=stable", UpdateService.ManifestUrl(new AppSettings()));
+
+        // A manifest whose "ok" is not the JSON true means no update (served as a plain file by the relay stand-in).
+        RelayStubHost.Post("/stub/release", new() { ["channel"] = "rest-test", ["version"] = "0", ["file_name"] = "ok-yes.json", ["data"] = Convert.ToBase64String("""{"ok":"yes"}"""u8) });
+        Environment.SetEnvironmentVariable("JALNORO_UPDATE_MANIFEST", RelayStubHost.BaseUrl + "/jalnoro/downloads/ok-yes.json");
+        try { Assert.Null(await UpdateService.CheckAsync("1.0.0")); }
+        finally { Environment.SetEnvironmentVariable("JALNORO_UPDATE_MANIFEST", null); }
 
         // The installer here is a script in place of the Windows setup program.
         var setup = Path.Combine(Directory.CreateDirectory(UpdateService.UpdatesDir).FullName, "setup.sh");
