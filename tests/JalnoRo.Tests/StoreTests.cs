@@ -2,7 +2,9 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using JalnoRo.Core;
 using JalnoRo.Core.Account;
+using JalnoRo.Core.Chat;
 using JalnoRo.Core.Content;
+using JalnoRo.Core.Team;
 using JalnoRo.Core.Update;
 using Xunit;
 
@@ -91,5 +93,39 @@ public class StoreTests
         var args = File.ReadAllLines(argsOut);
         Assert.Equal(["/VERYSILENT", "/RELAUNCH=1"], new[] { args[0], args[^1] });
         Assert.StartsWith("/LOG=" + Path.Combine(AppPaths.LogsDir, "update-"), args[^2]);
+    }
+
+    [Fact]
+    public void Team_cache_decides_visibility_and_moves_legacy_owners()
+    {
+        // A data folder of its own, so the migration sees only this test's conversations.
+        Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", Path.Combine(TestEnv.DataDir, "team-" + Guid.NewGuid().ToString("N")));
+        try
+        {
+            TeamStore.Save(JsonNode.Parse("""
+                {"self":"u1","owners":["u2",5],"convs":["c9"],"legacy":{"cihaz-1":"u3"},"default_owner":"u9",
+                 "members":[{"id":"u3","name":"Ayşe"},{"name":"adsız"}]}
+                """)!, true);
+            var (a, shareAll) = TeamStore.Load();
+            Assert.True(shareAll);
+            Assert.True(a!.CanSee("c", "u2") && a.CanSee("c9", "u4"));
+            Assert.False(a.CanSee("c", "u4") || a.CanSee("c", "cihaz-1"));
+            Assert.Equal(("u9", "u3", "Ayşe", "Ekip üyesi"), (a.EffectiveOwner(null), a.EffectiveOwner("cihaz-1"), a.NameOf("u3"), a.NameOf("x")));
+            Assert.True(a.CanWrite(new Conversation { Owner = "u1" }) && !a.CanWrite(new Conversation { Owner = "u2" }));
+            var shared = a.Decorate(new Conversation { Owner = "cihaz-1" }.ToSummary());
+            Assert.Equal("u3|Ayşe|false|true", $"{shared["owner"]}|{shared["ownerName"]}|{shared["mine"]}|{shared["shared"]}");
+            Assert.Single(a.MembersNode(true)["members"]!.AsArray());
+
+            Conversation Saved(string? owner) { var c = new Conversation { Owner = owner }; ConversationStore.Save(c); return c; }
+            Conversation legacy = Saved("cihaz-1"), unowned = Saved(null), member = Saved("u2"), locked = Saved("cihaz-2");
+            int moved;
+            using (ConversationStore.TryLock(locked.Id)) moved = TeamStore.MigrateOwners(a);
+            Assert.Equal(2, moved);
+            Assert.Equal(["u3:Ayşe", "u9:Ekip üyesi", "u2:", "cihaz-2:"], new[] { legacy, unowned, member, locked }.Select(c => ConversationStore.Get(c.Id)).Select(c => $"{c!.Owner}:{c.OwnerName}"));
+            Assert.Equal(0, TeamStore.MigrateOwners(new TeamAccess { Self = "u1" }));
+            TeamStore.Clear();
+            Assert.Equal((null, false), TeamStore.Load());
+        }
+        finally { Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", TestEnv.DataDir); }
     }
 }
