@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using JalnoRo.Core;
+using JalnoRo.Core.Account;
 using JalnoRo.Core.Relay;
+using JalnoRo.Core.Team;
 using JalnoRo.Core.Update;
 using Xunit;
 
@@ -10,6 +12,101 @@ namespace JalnoRo.Tests;
 public class AccountTests
 {
     static readonly CancellationToken None = CancellationToken.None;
+
+    [Fact]
+    public async Task Sign_in_asks_for_a_package_when_the_account_has_several_and_starts_unpaid()
+    {
+        RelayStubHost.Start();
+        await JalnoRoAccount.LogoutAsync();
+        var email = RelayStubHost.AddAccount(packages: "temel,pro");
+        var first = await JalnoRoAccount.LoginAsync(email, RelayStubHost.Password, null, "Sunucu", "1.0.0");
+        Assert.True(first.NeedsChoice && !first.Ok && !SettingsStore.Load().IsSignedIn);
+
+        var r = await JalnoRoAccount.LoginAsync(email, RelayStubHost.Password, first.Choices!.Single(c => c.Package == "pro").Id, "Sunucu", "1.0.0");
+        var s = SettingsStore.Load();
+        Assert.True(r.Ok && s.IsSignedIn);
+        Assert.Equal((RelayStubHost.RelayUrl, "pro", false), (s.RelayUrl, s.SubscriptionPackage, s.ConfigActive));
+        Assert.Contains("ödeme", s.ConfigReason);
+        Assert.Contains(r.Servers!, x => x.Id == s.DeviceId);
+    }
+
+    [Fact]
+    public async Task Sign_in_refuses_an_empty_password_and_a_wrong_one_with_the_relays_message()
+    {
+        RelayStubHost.Start();
+        var email = RelayStubHost.AddAccount();
+        Assert.Equal("E-posta veya şifre geçersiz.", (await JalnoRoAccount.LoginAsync(email, "", null, "S", "1.0.0")).Error);
+        var wrong = await JalnoRoAccount.LoginAsync(email, "yanlış", null, "S", "1.0.0");
+        Assert.False(wrong.Ok);
+        Assert.EndsWith("(401): E-posta veya şifre hatalı.", wrong.Error);
+    }
+
+    [Fact]
+    public async Task Servers_are_listed_and_a_role_change_reaches_the_relay()
+    {
+        await RelayStubHost.SignInServerAsync();
+        var self = SettingsStore.Load().DeviceId;
+        Assert.Contains(await JalnoRoAccount.GetServersAsync(), x => x.Id == self);
+        try
+        {
+            Assert.DoesNotContain(await JalnoRoAccount.SetRoleAsync("client", "Masa"), x => x.Id == self);
+            Assert.Equal(("client", "Masa"), (SettingsStore.Load().Role, SettingsStore.Load().DeviceName));
+        }
+        finally { await JalnoRoAccount.SetRoleAsync("server", null); }
+        Assert.Contains(await JalnoRoAccount.GetServersAsync(), x => x.Id == self && x.Name == "Masa");
+    }
+
+    [Fact]
+    public async Task Config_refresh_applies_the_payment_and_a_401_clears_the_session()
+    {
+        var email = RelayStubHost.AddAccount();
+        await RelayStubHost.SignInServerAsync(email);
+        var before = SettingsStore.Load();
+        Assert.False(before.ConfigActive);
+        RelayStubHost.Pay(email);
+        Assert.True(await JalnoRoAccount.RefreshConfigAsync(waitForLock: true));
+        var paid = SettingsStore.Load();
+        Assert.True(paid.ConfigActive && paid.ConfigRev > before.ConfigRev && paid.SubscriptionStatus == "active");
+
+        RelayStubHost.Post("/stub/revoke", new() { ["device_id"] = paid.DeviceId });
+        Assert.False(await JalnoRoAccount.RefreshConfigAsync(waitForLock: true));
+        var gone = SettingsStore.Load();
+        Assert.False(gone.IsSignedIn || gone.ConfigActive);
+        Assert.Equal(-1, gone.ConfigRev);
+        Assert.Contains("Yeniden giriş", gone.ConfigReason);
+    }
+
+    [Fact]
+    public async Task Team_refresh_stores_the_members_and_the_share_preference()
+    {
+        RelayStubHost.AddAccount("Sahip", company: "firma-ekip");
+        await RelayStubHost.SignInServerAsync(RelayStubHost.AddAccount("Üye", company: "firma-ekip"));
+        var (access, shareAll) = TeamStore.Load();
+        Assert.Equal(2, access!.Members.Count);
+        Assert.False(access.All || shareAll);
+        Assert.Equal(access.Members[0].Id, access.DefaultOwner);
+        using (var c = RelayClient.ForAccount(SettingsStore.Load())!)
+        {
+            await c.SetShareAllAsync(true, None);
+            await JalnoRoAccount.RefreshTeamAsync(c);
+        }
+        Assert.True(TeamStore.Load().shareAll);
+    }
+
+    [Fact]
+    public async Task Logout_deletes_the_device_on_the_relay_and_clears_the_session()
+    {
+        var email = await RelayStubHost.SignInServerAsync();
+        var s = SettingsStore.Load();
+        var (other, _) = await RelayStubHost.DeviceAsync(email, "client", "cli-logout");
+        using var _ = other;
+        using var old = RelayClient.ForAccount(s)!;
+        await JalnoRoAccount.LogoutAsync();
+        Assert.False(SettingsStore.Load().IsSignedIn);
+        Assert.Null(TeamStore.Load().access);
+        Assert.DoesNotContain(await other.GetServersAsync(None), x => x.Id == s.DeviceId);
+        Assert.Equal(401, (await Assert.ThrowsAsync<RelayException>(() => old.GetConfigAsync(None))).StatusCode);
+    }
 
     [Fact]
     public async Task A_command_reaches_the_polling_server_and_its_result_or_error_comes_back()

@@ -1,8 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using JalnoRo.Core;
+using JalnoRo.Core.Account;
 using JalnoRo.Core.Relay;
-using JalnoRo.RelayStub;
 
 namespace JalnoRo.Tests;
 
@@ -50,6 +50,19 @@ public static class RelayStubHost
 
     /// <summary>What the stand-in recorded: notifications, guard, mcp_status, onboard.</summary>
     public static JsonNode Log() => JsonNode.Parse(Web.GetStringAsync(BaseUrl + "/stub/log").GetAwaiter().GetResult())!;
+
+    /// <summary>
+    /// Signs this test process in as a server through JalnoRoAccount.LoginAsync (JALNORO_RELAY_URL set
+    /// first): a fresh paid account unless one is given. Returns the account's e-mail.
+    /// </summary>
+    public static async Task<string> SignInServerAsync(string? email = null, string password = Password)
+    {
+        Start();
+        if (email is null) Pay(email = AddAccount());
+        DeviceRoles.Write(DeviceRoles.Server, "Test sunucusu");
+        var r = await JalnoRoAccount.LoginAsync(email, password, null, "Test sunucusu", "1.0.0");
+        return r.Ok ? email : throw new InvalidOperationException(r.Error);
+    }
 
     /// <summary>
     /// Signs another device of the account in (not this process's settings) and returns its client,
