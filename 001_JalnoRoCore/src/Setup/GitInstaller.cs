@@ -42,7 +42,7 @@ public static class GitInstaller
                 if (!File.Exists(Path.Combine(dir.Trim(), "git.exe"))) continue;
                 // Taking the parent of the folder that holds git.exe, for example C:\Git\cmd
                 // becomes C:\Git, gives the Git root whose bin folder holds bash.exe.
-                var gitRoot = Directory.GetParent(dir.Trim())?.FullName;   // …\Git
+                var gitRoot = Directory.GetParent(Path.TrimEndingDirectorySeparator(dir.Trim()))?.FullName;   // …\Git
                 if (gitRoot != null) candidates.Add(Path.Combine(gitRoot, "bin", "bash.exe"));
             }
             catch { }
