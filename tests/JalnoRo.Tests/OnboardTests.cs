@@ -125,8 +125,8 @@ public class OnboardTests
 
         IntegrationStore.SaveProfile(3, "# Profil ş");
         Assert.Equal("# Profil ş", File.ReadAllText(IntegrationStore.ProfilePath(3)));
-        Assert.Throws<ArgumentException>(() => IntegrationStore.SaveProfile(9, new string('ş', 110 * 1024)));
-        Assert.False(Directory.Exists(IntegrationStore.Dir(9)));
+        Assert.Throws<ArgumentException>(() => IntegrationStore.SaveProfile(90210, new string('ş', 110 * 1024)));
+        Assert.False(Directory.Exists(IntegrationStore.Dir(90210)));
     }
 
     [Fact]

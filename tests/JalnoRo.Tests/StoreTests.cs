@@ -44,25 +44,25 @@ public class StoreTests
         Assert.Null(ContentMeta.FromJson(JsonNode.Parse("""{"uid":"../x"}""")));
     }
 
+    /// <summary>Runs <paramref name="body"/> with a data folder of its own (other tests' role file and conversations stay out).</summary>
+    static void InOwnDataDir(Action body)
+    {
+        Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", Path.Combine(TestEnv.DataDir, "store-" + Guid.NewGuid().ToString("N")));
+        try { body(); }
+        finally { Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", TestEnv.DataDir); }
+    }
+
     [Fact]
-    public void Device_role_file_wins_over_settings()
+    public void Device_role_file_wins_over_settings() => InOwnDataDir(() =>
     {
         Assert.Equal("client", DeviceRoles.Resolve(new AppSettings { DeviceRole = " Client" }));
         Assert.Equal("server", DeviceRoles.Resolve(new AppSettings { DeviceRole = "sunucu" }));
         DeviceRoles.Write("Client", "PC\n1");
-        try
-        {
-            Assert.Equal(["client", "PC 1"], File.ReadAllLines(DeviceRoles.FilePath));
-            Assert.Equal(("client", "PC 1"), (DeviceRoles.Resolve(new AppSettings()), DeviceRoles.InstallerName()));
-            Assert.Equal("client", SettingsStore.Load().DeviceRole);
-            Assert.Equal("İstemci", DeviceRoles.Label(DeviceRoles.Client));
-        }
-        finally
-        {
-            File.Delete(DeviceRoles.FilePath);
-            SettingsStore.Update(s => s.DeviceRole = null);
-        }
-    }
+        Assert.Equal(["client", "PC 1"], File.ReadAllLines(DeviceRoles.FilePath));
+        Assert.Equal(("client", "PC 1"), (DeviceRoles.Resolve(new AppSettings()), DeviceRoles.InstallerName()));
+        Assert.Equal("client", SettingsStore.Load().DeviceRole);
+        Assert.Equal("İstemci", DeviceRoles.Label(DeviceRoles.Client));
+    });
 
     [Fact]
     public async Task Update_urls_versions_a_manifest_without_ok_and_the_installer_check()
@@ -96,36 +96,30 @@ public class StoreTests
     }
 
     [Fact]
-    public void Team_cache_decides_visibility_and_moves_legacy_owners()
+    public void Team_cache_decides_visibility_and_moves_legacy_owners() => InOwnDataDir(() =>
     {
-        // A data folder of its own, so the migration sees only this test's conversations.
-        Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", Path.Combine(TestEnv.DataDir, "team-" + Guid.NewGuid().ToString("N")));
-        try
-        {
-            TeamStore.Save(JsonNode.Parse("""
-                {"self":"u1","owners":["u2",5],"convs":["c9"],"legacy":{"cihaz-1":"u3"},"default_owner":"u9",
-                 "members":[{"id":"u3","name":"Ayşe"},{"name":"adsız"}]}
-                """)!, true);
-            var (a, shareAll) = TeamStore.Load();
-            Assert.True(shareAll);
-            Assert.True(a!.CanSee("c", "u2") && a.CanSee("c9", "u4"));
-            Assert.False(a.CanSee("c", "u4") || a.CanSee("c", "cihaz-1"));
-            Assert.Equal(("u9", "u3", "Ayşe", "Ekip üyesi"), (a.EffectiveOwner(null), a.EffectiveOwner("cihaz-1"), a.NameOf("u3"), a.NameOf("x")));
-            Assert.True(a.CanWrite(new Conversation { Owner = "u1" }) && !a.CanWrite(new Conversation { Owner = "u2" }));
-            var shared = a.Decorate(new Conversation { Owner = "cihaz-1" }.ToSummary());
-            Assert.Equal("u3|Ayşe|false|true", $"{shared["owner"]}|{shared["ownerName"]}|{shared["mine"]}|{shared["shared"]}");
-            Assert.Single(a.MembersNode(true)["members"]!.AsArray());
+        TeamStore.Save(JsonNode.Parse("""
+            {"self":"u1","owners":["u2",5],"convs":["c9"],"legacy":{"cihaz-1":"u3"},"default_owner":"u9",
+             "members":[{"id":"u3","name":"Ayşe"},{"name":"adsız"}]}
+            """)!, true);
+        var (a, shareAll) = TeamStore.Load();
+        Assert.True(shareAll);
+        Assert.True(a!.CanSee("c", "u2") && a.CanSee("c9", "u4"));
+        Assert.False(a.CanSee("c", "u4") || a.CanSee("c", "cihaz-1"));
+        Assert.Equal(("u9", "u3", "Ayşe", "Ekip üyesi"), (a.EffectiveOwner(null), a.EffectiveOwner("cihaz-1"), a.NameOf("u3"), a.NameOf("x")));
+        Assert.True(a.CanWrite(new Conversation { Owner = "u1" }) && !a.CanWrite(new Conversation { Owner = "u2" }));
+        var shared = a.Decorate(new Conversation { Owner = "cihaz-1" }.ToSummary());
+        Assert.Equal("u3|Ayşe|false|true", $"{shared["owner"]}|{shared["ownerName"]}|{shared["mine"]}|{shared["shared"]}");
+        Assert.Single(a.MembersNode(true)["members"]!.AsArray());
 
-            Conversation Saved(string? owner) { var c = new Conversation { Owner = owner }; ConversationStore.Save(c); return c; }
-            Conversation legacy = Saved("cihaz-1"), unowned = Saved(null), member = Saved("u2"), locked = Saved("cihaz-2");
-            int moved;
-            using (ConversationStore.TryLock(locked.Id)) moved = TeamStore.MigrateOwners(a);
-            Assert.Equal(2, moved);
-            Assert.Equal(["u3:Ayşe", "u9:Ekip üyesi", "u2:", "cihaz-2:"], new[] { legacy, unowned, member, locked }.Select(c => ConversationStore.Get(c.Id)).Select(c => $"{c!.Owner}:{c.OwnerName}"));
-            Assert.Equal(0, TeamStore.MigrateOwners(new TeamAccess { Self = "u1" }));
-            TeamStore.Clear();
-            Assert.Equal((null, false), TeamStore.Load());
-        }
-        finally { Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", TestEnv.DataDir); }
-    }
+        Conversation Saved(string? owner) { var c = new Conversation { Owner = owner }; ConversationStore.Save(c); return c; }
+        Conversation legacy = Saved("cihaz-1"), unowned = Saved(null), member = Saved("u2"), locked = Saved("cihaz-2");
+        int moved;
+        using (ConversationStore.TryLock(locked.Id)) moved = TeamStore.MigrateOwners(a);
+        Assert.Equal(2, moved);
+        Assert.Equal(["u3:Ayşe", "u9:Ekip üyesi", "u2:", "cihaz-2:"], new[] { legacy, unowned, member, locked }.Select(c => ConversationStore.Get(c.Id)).Select(c => $"{c!.Owner}:{c.OwnerName}"));
+        Assert.Equal(0, TeamStore.MigrateOwners(new TeamAccess { Self = "u1" }));
+        TeamStore.Clear();
+        Assert.Equal((null, false), TeamStore.Load());
+    });
 }
