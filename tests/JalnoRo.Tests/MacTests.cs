@@ -19,9 +19,7 @@ public sealed class MacWindow : IDisposable
     const string EchoPage = "<html><body><script>window.external.receiveMessage(function (m) { window.external.sendMessage(m); });"
                             + "window.external.sendMessage('{\"ready\":true}');</script></body></html>";
     readonly List<JsonNode> _got = new();
-    readonly Process? _xvfb;
     PhotinoWindow? _window;
-    readonly Thread _thread;
     int _id;
 
     internal MacHost Host { get; }
@@ -33,20 +31,22 @@ public sealed class MacWindow : IDisposable
         RelayStubHost.Start();
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
         {
+            // -terminate: Xvfb ends by itself once this process (its only client) has gone.
             var display = ":" + (200 + Environment.ProcessId % 500);
-            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 1024x768x24 -nolisten tcp") { RedirectStandardError = true });
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 1024x768x24 -nolisten tcp -terminate") { RedirectStandardError = true })!;
+            xvfb.ErrorDataReceived += (_, _) => { };
+            xvfb.BeginErrorReadLine();
             for (var i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + display[1..]); i++) Thread.Sleep(50);
             setenv("DISPLAY", display, 1); // GTK reads the native environment
         }
-        _thread = new Thread(() =>
+        new Thread(() =>
         {
             var w = new PhotinoWindow().SetTitle("jalnoRo test").SetLogVerbosity(0);
             w.RegisterWebMessageReceivedHandler((_, m) => { lock (_got) _got.Add(JsonNode.Parse(m)!); });
             w.LoadRawString(EchoPage);
             _window = w;
             w.WaitForClose();
-        }) { IsBackground = true };
-        _thread.Start();
+        }) { IsBackground = true }.Start();
         Wait(m => Json.Bool(m, "ready"));
         Host = new MacHost(_window!);
     }
@@ -85,14 +85,11 @@ public sealed class MacWindow : IDisposable
 
     public JsonNode Event(string type) => Wait(m => Json.Str(m, "event") == type);
 
-    public void Dispose()
-    {
-        Host.Dispose();
-        try { _window!.Invoke(() => _window.Close()); } catch { }
-        // GTK exits the process when its display goes away, so Xvfb stops only after the window.
-        _thread.Join(5000);
-        _xvfb?.Kill();
-    }
+    /// <summary>
+    /// The window stays open until the test process ends: MacHost's loops may still post to it
+    /// after Dispose (in the app the process ends right after), and a closed window would crash.
+    /// </summary>
+    public void Dispose() => Host.Dispose();
 }
 
 /// <summary>A server device of the account answering commands as the service's RelayWorker does.</summary>
