@@ -54,6 +54,15 @@ public static class ConversationStore
             .ToList();
     }
 
+    /// <summary>Removes the conversation with its uploads and outbox; the caller holds its lock.</summary>
+    public static void Delete(string id)
+    {
+        if (!ValidId(id)) return;
+        lock (Gate) File.Delete(FileOf(id));
+        foreach (var d in new[] { AppPaths.UploadsDir(id), AppPaths.OutboxDir(id) })
+            try { if (Directory.Exists(d)) Directory.Delete(d, true); } catch (IOException) { }
+    }
+
     /// <summary>The conversation's cross-process lock, or null when someone else holds it.</summary>
     public static IDisposable? TryLock(string id)
     {
