@@ -133,6 +133,30 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task A_file_sent_with_a_turn_reaches_the_server_and_a_file_the_turn_writes_comes_back_by_its_address()
+    {
+        using var s = await ServiceHost.StartAsync(paid: true);
+        var note = Path.Combine(TestEnv.DataDir, "not.txt");
+        File.WriteAllText(note, "ek");
+        var fileId = await s.Banu.UploadFileAsync(note, None);
+
+        var id = Json.Str(await s.Command(s.Banu, "chat_send", new()
+            { ["text"] = "Ekteki not", ["file_ids"] = new JsonArray(fileId), ["file_names"] = new JsonArray("not.txt") }), "conversation_id")!;
+        var sent = (await ServiceHost.EventsUntilAsync(s.Banu, "turn.finished"))[0]["data"]!["userMessage"]!["attachments"]![0];
+        Assert.Equal("https://remote.jalnoro/file/" + fileId, Json.Str(sent, "url"));
+        Assert.Equal("ek", File.ReadAllText(Path.Combine(s.Dir, "work", "uploads", id, "not.txt")));
+
+        var file = Path.Combine(s.Dir, "work", "outbox", id, "rapor.txt");
+        await s.Command(s.Banu, "chat_send", new() { ["conversation_id"] = id, ["text"] = $$"""Write {"file_path": "{{file}}", "content": "ciro: 42"}""" });
+        var message = (await ServiceHost.EventsUntilAsync(s.Banu, "turn.finished"))[^1]["data"]!["message"]!;
+        var url = Json.Str(message["attachments"]![0], "url")!;
+        Assert.StartsWith("https://remote.jalnoro/file/", url);
+        var (content, _, name) = await s.Banu.OpenFileAsync(url.Split('/')[^1], None);
+        using var r = new StreamReader(content);
+        Assert.Equal(("rapor.txt", "ciro: 42"), (name, await r.ReadToEndAsync()));
+    }
+
+    [Fact]
     public async Task The_saved_conversation_is_listed_read_renamed_its_turn_cancelled_and_deleted()
     {
         using var s = await ServiceHost.StartAsync(paid: true);

@@ -183,7 +183,11 @@ public sealed class RelayWorker(ChatEngine engine) : BackgroundService
         _ = run.ContinueWith(t => Log.Warn("Uzak sohbet turu: " + t.Exception?.GetBaseException().Message),
             TaskContinuationOptions.OnlyOnFaulted);
         // A turn refused before it started (unpaid account, no access, scope guard) fails the command.
-        if (await Task.WhenAny(turn.Started.Task, run) == run) await run;
+        if (await Task.WhenAny(turn.Started.Task, run) == run)
+        {
+            foreach (var f in paths) File.Delete(f);   // staged attachments of a turn that never started
+            await run;
+        }
         return new JsonObject { ["conversation_id"] = turn.Started.Task.IsCompleted ? turn.Started.Task.Result : convId };
     }
 
@@ -225,13 +229,10 @@ public sealed class RelayWorker(ChatEngine engine) : BackgroundService
     {
         while (await _out.Reader.WaitToReadAsync())
         {
-            try
-            {
-                using var rc = Client();
-                while (_out.Reader.TryRead(out var m))
-                    await rc.PushEventAsync(m.To, m.Type, m.Conv, m.Data, CancellationToken.None);
-            }
-            catch (Exception e) { Log.Warn("Sohbet olayı istemciye iletilemedi: " + e.Message); }
+            using var rc = RelayClient.ForAccount(SettingsStore.Load());
+            while (_out.Reader.TryRead(out var m))
+                try { if (rc is not null) await rc.PushEventAsync(m.To, m.Type, m.Conv, m.Data, CancellationToken.None); }
+                catch (Exception e) { Log.Warn($"Sohbet olayı ({m.Type}) istemciye iletilemedi: {e.Message}"); }
         }
     }
 
