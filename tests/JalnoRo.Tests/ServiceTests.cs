@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using JalnoRo.Core;
-using JalnoRo.Core.Account;
 using JalnoRo.Core.Relay;
 using JalnoRo.Core.Update;
 using Xunit;
@@ -54,8 +53,7 @@ public sealed class ServiceHost : IDisposable
         string serverId;
         try
         {
-            var r = await JalnoRoAccount.LoginAsync(ali, RelayStubHost.Password, null, "Sunucu", "1.0.0");
-            Assert.True(r.Ok, r.Error);
+            await RelayStubHost.SignInServerAsync(ali);
             serverId = SettingsStore.Load().DeviceId!;
             Directory.CreateDirectory(AppPaths.CliDir);
             File.CreateSymbolicLink(AppPaths.CliExe, engine);
