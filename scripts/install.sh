@@ -9,7 +9,7 @@ dotnet restore JalnoRo.sln
 apt-get update -qq
 DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3 ffmpeg \
   libwebkit2gtk-4.1-0 libgtk-3-0 libnotify4 xvfb xauth x11-apps imagemagick gcc libc6-dev binutils patchelf >/dev/null
-if [ -n "${JALNORO_DATA_DIR:-}" ]; then bash scripts/link-tools.sh "$JALNORO_DATA_DIR"; fi
+bash scripts/link-tools.sh
 
 # Claude Code CLI (the chat engine): the npm package at a pinned version. Its native binary is
 # linked as /opt/jalnoro/claude-code/claude (tests link it into their own data folder) and where
