@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using JalnoRo.Core;
 using JalnoRo.Core.Chat;
 using Xunit;
@@ -46,5 +47,14 @@ public class FoundationTests
         var first = AppPaths.UniquePath(dir, "a:b.txt");
         File.WriteAllText(first, "");
         Assert.Equal(Path.Combine(dir, "a_b (2).txt"), AppPaths.UniquePath(dir, "a:b.txt"));
+    }
+
+    [Fact]
+    public void Json_readers_take_numbers_built_in_code_as_well_as_parsed_ones()
+    {
+        var o = new JsonObject { ["status"] = 426, ["rev"] = "7", ["ok"] = 1 };
+        Assert.Equal((426.0, 7.0, true, "426"), (Json.Num(o, "status"), Json.Num(o, "rev"), Json.Bool(o, "ok"), o.Str("status")));
+        Assert.Null(Json.Num(o, "yok"));
+        Assert.Equal("a b", Json.OneLine(" a\n\t b "));
     }
 }
