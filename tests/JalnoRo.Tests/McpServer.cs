@@ -74,7 +74,7 @@ public sealed class McpServer : IDisposable
         Assert.True(r.ExitCode == 0, r.StdErr);
     }
 
-    // TestEnv.RepoRoot looks up from the output folder, which --artifacts-path puts outside the checkout.
+    // The checkout's tests folder, found from this file's own path (the output folder may lie outside it).
     static string Repo([System.Runtime.CompilerServices.CallerFilePath] string here = "") => Path.GetDirectoryName(here)!;
 
     /// <summary>A one-sheet .xlsx with inline strings and numbers, the least ExcelDataReader reads.</summary>

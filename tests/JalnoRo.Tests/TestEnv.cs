@@ -16,15 +16,4 @@ public static class TestEnv
         Directory.CreateDirectory(DataDir);
         Environment.SetEnvironmentVariable("JALNORO_DATA_DIR", DataDir);
     }
-
-    /// <summary>The checkout's root folder (where JalnoRo.sln is).</summary>
-    public static string RepoRoot
-    {
-        get
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (d is not null && !File.Exists(Path.Combine(d.FullName, "JalnoRo.sln"))) d = d.Parent;
-            return d?.FullName ?? throw new InvalidOperationException("JalnoRo.sln bulunamadı");
-        }
-    }
 }
