@@ -18,13 +18,8 @@ public static class SettingsStore
         return new AppSettings();
     }
 
-    /// <summary>Loads the settings and puts the work folder they name in place.</summary>
-    public static AppSettings LoadAndApply()
-    {
-        var s = Load();
-        AppPaths.EnsureWorkDirs();
-        return s;
-    }
+    /// <summary>Loads the settings for a turn; the turn itself puts the work folders in place (AppPaths.EnsureWorkDirs).</summary>
+    public static AppSettings LoadAndApply() => Load();
 
     public static void Update(Action<AppSettings> change)
     {
