@@ -35,7 +35,7 @@ public static class SecretProtector
             aes.Decrypt(all.AsSpan(0, 12), all.AsSpan(28), all.AsSpan(12, 16), plain);
             return Encoding.UTF8.GetString(plain);
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException or OverflowException)
         {
             return null;
         }

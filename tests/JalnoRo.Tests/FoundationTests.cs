@@ -26,6 +26,7 @@ public class FoundationTests
         Assert.Null(SecretProtector.Unprotect("düz metin"));
         var p = SecretProtector.Protect("x")!;
         Assert.Null(SecretProtector.Unprotect(p[..^4] + "AAAA"));
+        Assert.Null(SecretProtector.Unprotect("v1:AAAA")); // cut short: shorter than nonce and tag
     }
 
     [Fact]
