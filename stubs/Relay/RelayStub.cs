@@ -190,7 +190,14 @@ public sealed class RelayStub
                 lock (_gate)
                     return Results.Json(_shares.TryGetValue(req.Query["conversation_id"].ToString(), out var sh) && sh.Company == co
                         ? sh.Share.DeepClone() : new JsonObject { ["conversation_id"] = req.Query["conversation_id"].ToString(), ["mode"] = "none", ["members"] = new JsonArray() });
-            case ("POST", ["integrations"]): return Results.Json(new JsonObject { ["ok"] = true, ["integrations"] = new JsonArray() });
+            case ("POST", ["integrations"]):
+                lock (_gate)
+                {
+                    if (!_devices.TryGetValue(S(body, "server_id") ?? "", out var srv) || srv.Role != "server") return Err(404, "Sunucu bulunamadı.");
+                    if (AccountOf(srv).Company != co) return Err(403, "Bu sunucuya erişim yetkiniz yok.");
+                    if (S(body["args"], "action") is { } action && action != "list") return Err(400, "Bu işlem desteklenmiyor: " + action);
+                    return Results.Json(new JsonObject { ["ok"] = true, ["integrations"] = Integrations(srv) });
+                }
             case ("POST", ["notify"]): lock (_gate) return Notify(acc, body);
             case ("GET", ["notify", "recipients"]):
                 lock (_gate)
@@ -315,7 +322,7 @@ public sealed class RelayStub
                     return Results.Json(Arr(Devices(chatOwner.Company).Where(d => d.Role == "server").Select(d => new JsonObject
                     {
                         ["id"] = d.Id, ["name"] = d.Name, ["company"] = chatOwner.Company, ["self"] = d.Id == dev.Id, ["own"] = true,
-                        ["online"] = Online(d), ["integrations"] = new JsonArray(),
+                        ["online"] = Online(d), ["integrations"] = Integrations(d),
                     })));
         }
         return Err(404, "Bilinmeyen istek: " + route);
@@ -373,6 +380,12 @@ public sealed class RelayStub
     JsonArray Servers(string company) => Arr(Devices(company).Where(d => d.Role == "server").Select(d => new JsonObject
     {
         ["id"] = d.Id, ["name"] = d.Name, ["online"] = Online(d), ["active"] = AccountOf(d).Paid, ["last_seen_at"] = d.LastSeen.ToString("o"),
+    }));
+
+    // What others may see of a server's integrations: never the configured values.
+    JsonArray Integrations(Device server) => Arr((AccountOf(server).Extra["integrations"] as JsonArray ?? new()).OfType<JsonObject>().Select(i => new JsonObject
+    {
+        ["id"] = i["id"]?.DeepClone(), ["label"] = S(i, "label"), ["kind"] = S(i, "kind"), ["summary"] = S(i, "summary"),
     }));
 
     JsonObject Config(Device d)
