@@ -193,8 +193,7 @@ public sealed class RelayStub
             case ("POST", ["integrations"]):
                 lock (_gate)
                 {
-                    if (!_devices.TryGetValue(S(body, "server_id") ?? "", out var srv) || srv.Role != "server") return Err(404, "Sunucu bulunamadı.");
-                    if (AccountOf(srv).Company != co) return Err(403, "Bu sunucuya erişim yetkiniz yok.");
+                    if (Refuse(S(body, "server_id"), co, out var srv) is { } refused) return refused;
                     if (S(body["args"], "action") is { } action && action != "list") return Err(400, "Bu işlem desteklenmiyor: " + action);
                     return Results.Json(new JsonObject { ["ok"] = true, ["integrations"] = Integrations(srv) });
                 }
@@ -538,13 +537,19 @@ public sealed class RelayStub
     }
 
     // ---- commands between devices
+    /// <summary>Why a caller of this company may not use the server, or null (then srv is the server).</summary>
+    IResult? Refuse(string? serverId, string company, out Device srv)
+    {
+        if (!_devices.TryGetValue(serverId ?? "", out srv!) || srv.Role != "server") return Err(404, "Sunucu bulunamadı.");
+        return AccountOf(srv).Company != company ? Err(403, "Bu sunucuya erişim yetkiniz yok.") : null;
+    }
+
     async Task<IResult> RunAsync(Device from, Account owner, string? serverId, string type, JsonObject payload, CancellationToken ct)
     {
         Cmd cmd;
         lock (_gate)
         {
-            if (!_devices.TryGetValue(serverId ?? "", out var srv) || srv.Role != "server") return Err(404, "Sunucu bulunamadı.");
-            if (AccountOf(srv).Company != owner.Company) return Err(403, "Bu sunucuya erişim yetkiniz yok.");
+            if (Refuse(serverId, owner.Company, out var srv) is { } refused) return refused;
             if (!Online(srv)) return Err(503, "Sunucu çevrimdışı.");
             payload["from"] = from.Id;
             payload["owner"] = owner.Uid;
