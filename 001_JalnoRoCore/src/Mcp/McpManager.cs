@@ -736,10 +736,10 @@ public static class McpManager
         var star = pattern.IndexOfAny(['*', '?']);
         if (star < 0)
             return Directory.Exists(pattern) ? new[] { pattern } : Array.Empty<string>();
-        // A wildcard in the first segment with no backslash before it gives -1, so the range below
-        // throws outside the try.
+        // The base keeps its backslash, so "C:\Py*" searches C:\ and not the drive's current
+        // folder; a wildcard with no backslash before it gives an empty base, which matches nothing.
         var sep = pattern.LastIndexOf('\\', star);
-        var baseDir = pattern[..sep];
+        var baseDir = pattern[..(sep + 1)];
         var rest = pattern[(sep + 1)..];
         var seg = rest.Split('\\', 2);
         try

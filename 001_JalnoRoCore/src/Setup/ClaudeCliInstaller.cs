@@ -163,7 +163,7 @@ public static class ClaudeCliInstaller
             throw new InvalidOperationException("SHA-256 doğrulaması başarısız; indirilen dosya silindi.");
         }
         log?.Report("SHA-256 doğrulandı.");
-        EngineBranding.Apply(tmp);
+        var branded = EngineBranding.Apply(tmp);
 
         // Çalışan dosyayı doğrudan ezemeyiz (Windows kilidi): eskisi bir kez taşınır.
         var target = Path.Combine(AppPaths.CliDir, "jalnoRo.Engine.exe");
@@ -176,7 +176,8 @@ public static class ClaudeCliInstaller
             try { File.Move(target, bak); } catch (Exception ex) { Log.Warn("Eski motor dosyası taşınamadı: " + ex.Message); }
         }
         File.Move(tmp, target, true);
-        try { File.WriteAllText(Path.Combine(AppPaths.CliDir, ".brand"), EngineBranding.IconStamp()); } catch { }
+        // As in Rebrand, the stamp is written only when branding succeeded, so a failure is retried.
+        if (branded) try { File.WriteAllText(Path.Combine(AppPaths.CliDir, ".brand"), EngineBranding.IconStamp()); } catch { }
         RemoveLegacy();
         // This also removes leftover files from earlier interrupted downloads, including ones for
         // other versions.

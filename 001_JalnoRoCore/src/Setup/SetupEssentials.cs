@@ -149,7 +149,7 @@ public static class SystemRequirements
                 using HttpResponseMessage api = await http.GetAsync("https://api.anthropic.com/v1/models", ct);
                 return new CheckResult(CheckState.Ok, "Yapay zeka sunucularına erişilebiliyor (motor " + version + ")");
             }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
             {
                 return new CheckResult(CheckState.Warning, "İndirme sunucusu erişilebilir (CLI " + version + ") ancak api.anthropic.com yanıt vermedi: " + ex.Message);
             }
