@@ -67,9 +67,14 @@ public class ChatTests
         var png = Path.Combine(TestEnv.DataDir, "nokta.png");
         File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
 
-        var reply = await new ChatEngine().SendAsync(null, "Bu ne?", [png]);
+        var engine = new ChatEngine();
+        var reply = await engine.SendAsync(null, "Bu ne?", [png]);
 
         Assert.Equal(("done", "Yankı: Bu ne? [1 görsel]"), (reply.Status, Text(reply)));
+        // A cancel while the image is read leaves the conversation free for the next turn.
+        var conv = NewConversation();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.SendAsync(conv.Id, "Bu ne?", [png], ct: new CancellationToken(true)));
+        Assert.False(engine.IsRunning(conv.Id));
     }
 
     [Fact]

@@ -24,14 +24,16 @@ public class McpTests : IDisposable
     {
         SignInOffline(dataTools: true);
         var csv = Path.Combine(Dir("table"), "satis.csv");
-        File.WriteAllText(csv, "Ürün;Tutar\nElma;12,5\nArmut;7,25\nElma;1,25\n");
+        File.WriteAllText(csv, "Ürün;Tutar;Tarih\nElma;12,5;13.05.2024\nArmut;7,25;14.05.2024\nElma;1,25;15.05.2024\n");
         var xlsx = Path.Combine(Dir("table"), "stok.xlsx");
         McpServer.WriteXlsx(xlsx, "Stok", ["Ürün", "Adet"], ["Elma", 3], ["Armut", 4], ["Elma", 5]);
         using var s = new McpServer("u1");
 
         Assert.Equal("jalnoro", Json.Str(s.Send("initialize", new JsonObject { ["protocolVersion"] = "2025-06-18" })["serverInfo"], "name"));
         Assert.Equal(24, s.Send("tools/list")["tools"]!.AsArray().Count);
-        Assert.Contains("| Tutar | sayı | 3 | 0 | 3 | min 1.25, maks 12.5, toplam 21", s.Call("table_profile", new() { ["path"] = csv }).Text);
+        var profile = s.Call("table_profile", new() { ["path"] = csv }).Text;
+        Assert.Contains("| Tutar | sayı | 3 | 0 | 3 | min 1.25, maks 12.5, toplam 21", profile);
+        Assert.Contains("| Tarih | tarih (YYYY-AA-GG metin) | 3 | 0 | 3 | en eski 2024-05-13, en yeni 2024-05-15 |", profile);
         Assert.Contains("| Elma | 13.75 |", s.Call("table_query", new() { ["path"] = csv, ["sql"] = "SELECT \"Ürün\", SUM(\"Tutar\") FROM \"satis\" GROUP BY 1 ORDER BY 2 DESC" }).Text);
         Assert.Contains("\"Stok\": 3 satır, 2 sütun", s.Call("table_profile", new() { ["path"] = xlsx }).Text);
         Assert.Contains("| Elma | 8 |", s.Call("table_query", new() { ["path"] = xlsx, ["sql"] = "SELECT \"Ürün\", SUM(\"Adet\") FROM \"Stok\" GROUP BY 1" }).Text);
@@ -56,6 +58,19 @@ public class McpTests : IDisposable
         Assert.StartsWith("3 kare: 00:02, 00:04, 00:06", frames.Text);
         Assert.StartsWith("[00:05] Ses bölümü 2: 3.0 sn, seviye -2", s.Call("video_transcript", new() { ["path"] = video, ["start"] = 4 }).Text);
         s.Refused("video_frames", new() { ["path"] = Path.Combine(Dir("video"), "yok.mp4"), ["start"] = 1 });
+
+        // A longer video: an overview asked again with its first frame count shows its own sheet,
+        // and a cache folder last written over a week ago still serves the next call.
+        var longer = Path.Combine(Dir("video"), "uzun.mp4");
+        Assert.Equal(0, (await ProcessRunner.RunAsync("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", "testsrc=duration=20:size=320x240:rate=25", "-pix_fmt", "yuv420p", longer])).ExitCode);
+        string Sheet(McpServer server, int frames) => Json.Str(server.Call("video_overview", new() { ["path"] = longer, ["max_frames"] = frames, ["transcript"] = false })
+            .Result["content"]!.AsArray().First(c => Json.Str(c, "mimeType") == "image/jpeg"), "data")!;
+        var four = Sheet(s, 4);
+        Assert.NotEqual(four, Sheet(s, 6));
+        Assert.Equal(four, Sheet(s, 4));
+        foreach (var d in Directory.GetDirectories(Path.Combine(TestEnv.DataDir, "cache", "video"))) Directory.SetLastWriteTimeUtc(d, DateTime.UtcNow.AddDays(-8));
+        using var fresh = new McpServer("u1");
+        Assert.Equal(four, Sheet(fresh, 4));
     }
 
     [Fact]
@@ -133,6 +148,15 @@ public class McpTests : IDisposable
             CardStore.Save(new CardDef { Uid = "abcdef012345", Title = "Stok", Template = "text", Owner = owner, CreatedAt = DateTime.UtcNow }, "print('{\"text\": \"stok tamam\"}')", null);
             for (var i = 0; i < 100 && CardStore.State("abcdef012345") is null; i++) await Task.Delay(100);
             Assert.Equal("stok tamam", Json.Str(CardStore.State("abcdef012345")?["value"], "text"));
+            // A card's own secrets are masked in its error, and a secrets file that cannot be read is
+            // kept, not replaced by the new entry alone.
+            Assert.Contains("Betik hata verdi: reddedildi: •••", s.Call("save_watch_card", new() { ["title"] = "Gizli", ["template"] = "number",
+                ["secrets"] = new JsonObject { ["API"] = "s3cr3t-değer" }, ["script"] = "import os\nraise SystemExit('reddedildi: ' + os.environ['JALNORO_SECRET_API'])" }).Text);
+            var unreadable = Path.Combine(CardStore.CardDir("abcdef012345"), "secrets.bin");
+            File.WriteAllText(unreadable, "v1:" + Convert.ToBase64String(new byte[40]));
+            Assert.Equal("Kartın kayıtlı gizli değerleri okunamadı; yeni gizli değerler kaydedilmedi.",
+                s.Refused("save_watch_card", new() { ["id"] = "abcdef012345", ["title"] = "Stok", ["template"] = "text", ["secrets"] = new JsonObject { ["PASS"] = "yeni" } }));
+            Assert.Equal("v1:" + Convert.ToBase64String(new byte[40]), File.ReadAllText(unreadable));
             Assert.StartsWith("Kart silindi: Bugünkü Ciro.", s.Call("delete_watch_card", new() { ["id"] = uid }).Text);
         }
         finally { await worker.StopAsync(default); }

@@ -132,7 +132,7 @@ public class OnboardTests
     [Fact]
     public void Scrubber_masks_secrets_in_streams_json_and_summaries()
     {
-        var secrets = new IntegrationSecret?[] { new(1, "a", "db", new Dictionary<string, string> { ["USERNAME"] = "admin1", ["PASSWORD"] = "hunter2pw", ["API_KEY"] = "a\"b\\cd" }) };
+        var secrets = new IntegrationSecret?[] { null, new(1, "a", "db", new Dictionary<string, string> { ["USERNAME"] = "admin1", ["PASSWORD"] = "hunter2pw", ["API_KEY"] = "a\"b\\cd" }) };
         var sc = SecretScrubber.ForTurn(secrets);
         Assert.Equal("admin1 •••", sc.Scrub("admin1 hunter2pwhunter2pw"));
         var st = sc.NewStream();

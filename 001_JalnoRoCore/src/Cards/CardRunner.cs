@@ -62,7 +62,8 @@ public static class CardRunner
         if (!File.Exists(python)) return (null, "Python ortamı henüz hazır değil; birkaç dakika sonra yeniden denenecek.");
         var env = new Dictionary<string, string>();
         PythonRuntime.ApplyTo(env);
-        foreach (var (k, v) in CardStore.Secrets(def.Uid)) env[SecretPrefix + k] = v;
+        var cardSecrets = CardStore.Secrets(def.Uid);
+        foreach (var (k, v) in cardSecrets) env[SecretPrefix + k] = v;
         // Tümleştirme secret'ları (ARCHITECTURE §31).
         var integrationSecrets = new List<IntegrationSecret>();
         // An integration store that cannot be read leaves the list empty, and the card still runs
@@ -71,8 +72,9 @@ public static class CardRunner
         var secretsPath = integrationSecrets.Count > 0 ? IntegrationSecrets.Write(integrationSecrets): null;
         // Always set, even to an empty string, so the script sees the variable in both cases.
         env["JALNORO_SECRETS"] = secretsPath ?? "";
-        // Çıktı temizlemesi (§31.5): bilinen secret değerlerini maskele.
-        var scrub = SecretScrubber.ForTurn(integrationSecrets);
+        // Çıktı temizlemesi (§31.5): bilinen secret değerlerini maskele. The card's own secrets
+        // are all masked, whatever their names.
+        var scrub = new SecretScrubber(cardSecrets.Values.Concat(integrationSecrets.SelectMany(i => i.Values.Where(kv => SecretScrubber.IsSensitiveKey(kv.Key)).Select(kv => kv.Value))));
         ProcessResult r;
         try
         {

@@ -87,6 +87,11 @@ public static class CardStore
                 // Existing secrets are merged, not replaced: names absent from the argument keep
                 // their stored values.
                 var existing = Secrets(def.Uid);
+                var spath = Path.Combine(dir, SecretsFile);
+                // A secrets file that exists but reads as empty could not be read: merging into the
+                // empty map would erase every stored secret, so nothing is written.
+                if (existing.Count == 0 && File.Exists(spath) && new FileInfo(spath).Length > 0)
+                    throw new InvalidOperationException("Kartın kayıtlı gizli değerleri okunamadı; yeni gizli değerler kaydedilmedi.");
                 foreach (var (name, value) in secrets)
                 {
                     // Names are trimmed and upper-cased before matching, so "api_key " and
@@ -97,7 +102,6 @@ public static class CardStore
                     if (string.IsNullOrEmpty(value)) existing.Remove(n);
                     else existing[n] = value;
                 }
-                var spath = Path.Combine(dir, SecretsFile);
                 // When the last secret is removed the file is deleted rather than written as an
                 // empty object.
                 if (existing.Count == 0)
@@ -255,8 +259,8 @@ public static class CardStore
     public static Dictionary<string, string> Secrets(string uid)
     {
         var map = new Dictionary<string, string>(StringComparer.Ordinal);
-        // Any failure, including a wrong key or bad JSON, yields an empty map; Save then merges
-        // into that empty map and can overwrite unreadable secrets.
+        // Any failure, including a wrong key or bad JSON, yields an empty map; Save refuses to merge
+        // into it while the file is there.
         try
         {
             var path = Path.Combine(CardDir(uid), SecretsFile);
@@ -359,9 +363,8 @@ public static class CardStore
     private static string Protect(string plain)
     {
         var protectedText = SecretProtector.Protect(plain);
-        // A failed protect stores an empty file, which Unprotect is then expected to reject so
-        // Secrets reads it as empty.
-        return protectedText is null ? "" : protectedText;
+        // A failed protect throws rather than store an empty file, which would lose every secret.
+        return protectedText ?? throw new InvalidOperationException("Gizli değerler şifrelenemedi; kaydedilmedi.");
     }
 
     private static string? Unprotect(string stored) => SecretProtector.Unprotect(stored);

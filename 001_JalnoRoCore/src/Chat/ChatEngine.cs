@@ -352,231 +352,240 @@ public sealed class ChatEngine
             // exception leaves the using block and the store lock is released.
             if (!_running.TryAdd(convId, cts))
                 throw new InvalidOperationException("Bu sohbette zaten bir yanıt üretiliyor.");
-            string? outbox = null;
-            var before = new Dictionary<string, DateTime>();
-            TurnState? state = null;
-            ClaudeTurnResult? result = null;
-            string? mcpConfigPath = null, integrationSecrets = null;
-
-            // Kilit alındıktan sonra disk kopyasıyla çalış (refresh/çoklu pencere ezmesin)
-            var fresh = ConversationStore.Get(convId);
-            if (fresh is not null) conv = fresh;
-            // A "running" message left over from an earlier crashed turn is turned into an error
-            // before the new pair of messages is added.
-            RecoverStale(conv);   // yarım kalan önceki mesajı düzelt
-
-            // Ekleri sohbetin "uploads" klasörüne al
-            var uploadsDir = AppPaths.UploadsDir(convId);
-            Directory.CreateDirectory(uploadsDir);
-            var atts = new List<Attachment>();
-            for (var i = 0; i < attachmentPaths.Count; i++)
-            {
-                var src = attachmentPaths[i];
-                if (!File.Exists(src)) continue;
-                string dest;
-                var full = Path.GetFullPath(src);
-                // The separator is added to the prefix so that a sibling folder whose name only
-                // starts with the same text, such as "uploads2", is not taken as this
-                // conversation's folder.
-                if (full.StartsWith(Path.GetFullPath(uploadsDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                {
-                    dest = full; // zaten bu sohbetin klasöründe
-                }
-                else
-                {
-                    // UniquePath avoids overwriting an earlier upload that has the same file name.
-                    dest = AppPaths.UniquePath(uploadsDir, Path.GetFileName(src));
-                    // MCP sunucusunun geçici alanından gelen dosyaları (ör. yüklenen ek) taşı; kullanıcının diğer dosyalarını kopyala
-                    if (full.StartsWith(Path.GetFullPath(AppPaths.StagingDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                        File.Move(full, dest);
-                    else
-                        File.Copy(src, dest);
-                }
-                var att = Attachment.FromFile(dest);
-                // Uzaktan gelen ekin gateway'deki kimliği
-                if (options.RemoteFileIds is not null && i < options.RemoteFileIds.Count) att.RemoteFileId = options.RemoteFileIds[i];
-                atts.Add(att);
-            }
-
-            var userMessage = new ChatMessage { Role = "user", Text = text, Attachments = atts, Source = options.Source };
-            var assistantMessage = new ChatMessage { Role = "assistant", Status = "running", Source = options.Source };
-            conv.Messages.Add(userMessage);
-            conv.Messages.Add(assistantMessage);
-            if (string.IsNullOrWhiteSpace(conv.Title)) conv.Title = MakeTitle(text, atts);
-            if (!string.IsNullOrWhiteSpace(options.Model)) conv.Model = options.Model;
-            conv.UpdatedAt = DateTime.UtcNow;
-            ConversationStore.Save(conv);
-
-            Raise("turn.started", convId, new JsonObject
-            {
-                ["conversation"] = Json.ToNode(conv.ToSummary(true)),
-                ["userMessage"] = Json.ToNode(userMessage),
-                ["assistantMessage"] = Json.ToNode(assistantMessage),
-                ["clientRef"] = options.ClientRef
-            });
-
-            // İstem: kullanıcının metni + ekler
-            var prompt = new StringBuilder(text ?? "");
-            var images = new List<ClaudeImage>();
-            if (atts.Count > 0)
-            {
-                prompt.AppendLine().AppendLine().AppendLine("[Ekli dosyalar — gerekirse Read aracı ile oku]");
-                foreach (var a in atts)
-                {
-                    prompt.AppendLine($"- {a.Path} ({a.Mime}, {a.Size:N0} bayt)");
-                    // Only image types up to MaxInlineImageBytes are sent inline, and at most 20
-                    // of them. Larger or extra images are still listed above so the model can read
-                    // them from disk.
-                    if (MimeTypes.IsClaudeImage(a.Mime) && a.Size <= MaxInlineImageBytes && images.Count < 20)
-                        images.Add(new ClaudeImage { MediaType = a.Mime, Base64 = Convert.ToBase64String(await File.ReadAllBytesAsync(a.Path, cts.Token)) });
-                }
-            }
-
-            // Gönderilecek dosyalar için outbox klasörü (tur öncesi durumu kaydedilir)
-            outbox = AppPaths.OutboxDir(convId);
-            Directory.CreateDirectory(outbox);
-            // Outbox write times are recorded before the turn. Afterwards, any file that is new or
-            // has a changed time counts as output.
-            before = SnapshotDir(outbox);
-
-            // Classification and client turns get no secrets. An integration turn gets only the
-            // secrets of its own IntegrationId, and any other turn gets all of them.
-            var secrets = !app.IsClient && !options.Classify
-                ? IntegrationStore.Secrets(app).Where(x => options.IntegrationId is not { } id || x.Id == id).ToList()
-                : new List<IntegrationSecret>();
-            // The scrubber masks these secret values in streamed text, tool inputs, tool results
-            // and error messages.
-            var scrubber = secrets.Count > 0 ? SecretScrubber.ForTurn(secrets) : SecretScrubber.None;
-            state = new TurnState(this, conv, assistantMessage, app.Policy?.HideTech ?? false, scrubber);
-            result = null;
-            var turnConfig = JalnoRo.Core.Mcp.McpManager.BuildTurnConfig(app, conv.Owner, convId, options.IntegrationTitle is null ? null : options.IntegrationId, turnOwner, ScreenFor(app, options), ChatApproval(options));
-            mcpConfigPath = turnConfig.ConfigPath;
-            var integrationSecretsJson = secrets.Count > 0 ? IntegrationSecrets.Write(secrets, options.IntegrationId) : null;
-            integrationSecrets = integrationSecretsJson;
             try
             {
-                // TurnContext states the secrets file only when one was actually written for this
-                // turn.
-                prompt.Append(TurnContext(convId, options, integrationSecretsJson is not null, ScreenFor(app, options)));
-                // Model order: the configured model wins, then the model for this send, then the
-                // conversation's model, then the app default.
-                var turnModel = !string.IsNullOrWhiteSpace(app.ConfigModel) ? app.ConfigModel : string.IsNullOrWhiteSpace(options.Model) ? conv.Model ?? app.Model : options.Model;
-                var req = new ClaudeTurnRequest
+                string? outbox = null;
+                var before = new Dictionary<string, DateTime>();
+                TurnState? state = null;
+                ClaudeTurnResult? result = null;
+                string? mcpConfigPath = null, integrationSecrets = null;
+
+                // Kilit alındıktan sonra disk kopyasıyla çalış (refresh/çoklu pencere ezmesin)
+                var fresh = ConversationStore.Get(convId);
+                if (fresh is not null) conv = fresh;
+                // A "running" message left over from an earlier crashed turn is turned into an error
+                // before the new pair of messages is added.
+                RecoverStale(conv);   // yarım kalan önceki mesajı düzelt
+
+                // Ekleri sohbetin "uploads" klasörüne al
+                var uploadsDir = AppPaths.UploadsDir(convId);
+                Directory.CreateDirectory(uploadsDir);
+                var atts = new List<Attachment>();
+                for (var i = 0; i < attachmentPaths.Count; i++)
                 {
-                    Prompt = prompt.ToString(),
-                    Images = images,
-                    ResumeSessionId = conv.SessionId,
-                    Model = string.IsNullOrWhiteSpace(turnModel) ? null : turnModel,
-                    AppendSystemPrompt = BuildSystemPrompt(app, convId, options),
-                    PermissionMode = app.Policy?.EffectivePermissionMode(app.PermissionMode) ?? app.PermissionMode,
-                    DisallowedTools = app.Policy?.DisallowedTools() ?? new List<string>(),
-                    AddDirs = app.Policy?.Dirs is { Count: > 0 } d ? new List<string>(d) { AppPaths.IntegrationsDir } : new List<string>(),
-                    McpConfigPath = turnConfig.ConfigPath,
-                    McpServers = turnConfig.Servers
-                };
-                if (integrationSecretsJson is not null) req.Env["JALNORO_SECRETS"] = integrationSecretsJson;
-                result = await ClaudeRunner.RunAsync(req, state.Handle, cts.Token);
-                // The turn is retried without resuming only when the stored session is unknown and
-                // nothing has been streamed yet (BlockCount == 0). This way the retry cannot add
-                // blocks twice.
-                if (result.IsError && !result.Cancelled && conv.SessionId is not null && state.BlockCount == 0 &&
-                    (result.StdErr + result.ResultText).Contains("No conversation found", StringComparison.OrdinalIgnoreCase))
-                {
-                    Log.Warn($"Oturum bulunamadı, yeni oturum açılıyor: {conv.SessionId}");
-                    // Clearing SessionId makes a fresh session id from the retry replace it.
-                    conv.SessionId = null;
-                    result = await ClaudeRunner.RunAsync(new ClaudeTurnRequest
+                    var src = attachmentPaths[i];
+                    if (!File.Exists(src)) continue;
+                    string dest;
+                    var full = Path.GetFullPath(src);
+                    // The separator is added to the prefix so that a sibling folder whose name only
+                    // starts with the same text, such as "uploads2", is not taken as this
+                    // conversation's folder.
+                    if (full.StartsWith(Path.GetFullPath(uploadsDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
-                        Prompt = req.Prompt, Images = req.Images, Model = req.Model, AppendSystemPrompt = req.AppendSystemPrompt,
-                        PermissionMode = req.PermissionMode, DisallowedTools = req.DisallowedTools, AddDirs = req.AddDirs,
-                        McpConfigPath = req.McpConfigPath, McpServers = req.McpServers, Env = req.Env
-                    }, state.Handle, cts.Token);
+                        dest = full; // zaten bu sohbetin klasöründe
+                    }
+                    else
+                    {
+                        // UniquePath avoids overwriting an earlier upload that has the same file name.
+                        dest = AppPaths.UniquePath(uploadsDir, Path.GetFileName(src));
+                        // MCP sunucusunun geçici alanından gelen dosyaları (ör. yüklenen ek) taşı; kullanıcının diğer dosyalarını kopyala
+                        if (full.StartsWith(Path.GetFullPath(AppPaths.StagingDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            File.Move(full, dest);
+                        else
+                            File.Copy(src, dest);
+                    }
+                    var att = Attachment.FromFile(dest);
+                    // Uzaktan gelen ekin gateway'deki kimliği
+                    if (options.RemoteFileIds is not null && i < options.RemoteFileIds.Count) att.RemoteFileId = options.RemoteFileIds[i];
+                    atts.Add(att);
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.Error("Tur hatası", ex);
-                assistantMessage.Status = "error";
-                // The exception text is scrubbed because it may repeat a secret that came through
-                // the process output.
-                assistantMessage.Error = state!.Scrub(ex.Message);
+
+                var userMessage = new ChatMessage { Role = "user", Text = text, Attachments = atts, Source = options.Source };
+                var assistantMessage = new ChatMessage { Role = "assistant", Status = "running", Source = options.Source };
+                conv.Messages.Add(userMessage);
+                conv.Messages.Add(assistantMessage);
+                if (string.IsNullOrWhiteSpace(conv.Title)) conv.Title = MakeTitle(text, atts);
+                if (!string.IsNullOrWhiteSpace(options.Model)) conv.Model = options.Model;
+                conv.UpdatedAt = DateTime.UtcNow;
+                ConversationStore.Save(conv);
+
+                Raise("turn.started", convId, new JsonObject
+                {
+                    ["conversation"] = Json.ToNode(conv.ToSummary(true)),
+                    ["userMessage"] = Json.ToNode(userMessage),
+                    ["assistantMessage"] = Json.ToNode(assistantMessage),
+                    ["clientRef"] = options.ClientRef
+                });
+
+                // İstem: kullanıcının metni + ekler
+                var prompt = new StringBuilder(text ?? "");
+                var images = new List<ClaudeImage>();
+                if (atts.Count > 0)
+                {
+                    prompt.AppendLine().AppendLine().AppendLine("[Ekli dosyalar — gerekirse Read aracı ile oku]");
+                    foreach (var a in atts)
+                    {
+                        prompt.AppendLine($"- {a.Path} ({a.Mime}, {a.Size:N0} bayt)");
+                        // Only image types up to MaxInlineImageBytes are sent inline, and at most 20
+                        // of them. Larger or extra images are still listed above so the model can read
+                        // them from disk.
+                        if (MimeTypes.IsClaudeImage(a.Mime) && a.Size <= MaxInlineImageBytes && images.Count < 20)
+                            images.Add(new ClaudeImage { MediaType = a.Mime, Base64 = Convert.ToBase64String(await File.ReadAllBytesAsync(a.Path, cts.Token)) });
+                    }
+                }
+
+                // Gönderilecek dosyalar için outbox klasörü (tur öncesi durumu kaydedilir)
+                outbox = AppPaths.OutboxDir(convId);
+                Directory.CreateDirectory(outbox);
+                // Outbox write times are recorded before the turn. Afterwards, any file that is new or
+                // has a changed time counts as output.
+                before = SnapshotDir(outbox);
+
+                // Classification and client turns get no secrets. An integration turn gets only the
+                // secrets of its own IntegrationId, and any other turn gets all of them.
+                var secrets = !app.IsClient && !options.Classify
+                    ? IntegrationStore.Secrets(app).Where(x => options.IntegrationId is not { } id || x.Id == id).ToList()
+                    : new List<IntegrationSecret>();
+                // The scrubber masks these secret values in streamed text, tool inputs, tool results
+                // and error messages.
+                var scrubber = secrets.Count > 0 ? SecretScrubber.ForTurn(secrets) : SecretScrubber.None;
+                state = new TurnState(this, conv, assistantMessage, app.Policy?.HideTech ?? false, scrubber);
+                result = null;
+                var turnConfig = JalnoRo.Core.Mcp.McpManager.BuildTurnConfig(app, conv.Owner, convId, options.IntegrationTitle is null ? null : options.IntegrationId, turnOwner, ScreenFor(app, options), ChatApproval(options));
+                mcpConfigPath = turnConfig.ConfigPath;
+                var integrationSecretsJson = secrets.Count > 0 ? IntegrationSecrets.Write(secrets, options.IntegrationId) : null;
+                integrationSecrets = integrationSecretsJson;
+                try
+                {
+                    // TurnContext states the secrets file only when one was actually written for this
+                    // turn.
+                    prompt.Append(TurnContext(convId, options, integrationSecretsJson is not null, ScreenFor(app, options)));
+                    // Model order: the configured model wins, then the model for this send, then the
+                    // conversation's model, then the app default.
+                    var turnModel = !string.IsNullOrWhiteSpace(app.ConfigModel) ? app.ConfigModel : string.IsNullOrWhiteSpace(options.Model) ? conv.Model ?? app.Model : options.Model;
+                    var req = new ClaudeTurnRequest
+                    {
+                        Prompt = prompt.ToString(),
+                        Images = images,
+                        ResumeSessionId = conv.SessionId,
+                        Model = string.IsNullOrWhiteSpace(turnModel) ? null : turnModel,
+                        AppendSystemPrompt = BuildSystemPrompt(app, convId, options),
+                        PermissionMode = app.Policy?.EffectivePermissionMode(app.PermissionMode) ?? app.PermissionMode,
+                        DisallowedTools = app.Policy?.DisallowedTools() ?? new List<string>(),
+                        AddDirs = app.Policy?.Dirs is { Count: > 0 } d ? new List<string>(d) { AppPaths.IntegrationsDir } : new List<string>(),
+                        McpConfigPath = turnConfig.ConfigPath,
+                        McpServers = turnConfig.Servers
+                    };
+                    if (integrationSecretsJson is not null) req.Env["JALNORO_SECRETS"] = integrationSecretsJson;
+                    result = await ClaudeRunner.RunAsync(req, state.Handle, cts.Token);
+                    // The turn is retried without resuming only when the stored session is unknown and
+                    // nothing has been streamed yet (BlockCount == 0). This way the retry cannot add
+                    // blocks twice.
+                    if (result.IsError && !result.Cancelled && conv.SessionId is not null && state.BlockCount == 0 &&
+                        (result.StdErr + result.ResultText).Contains("No conversation found", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Log.Warn($"Oturum bulunamadı, yeni oturum açılıyor: {conv.SessionId}");
+                        // Clearing SessionId makes a fresh session id from the retry replace it.
+                        conv.SessionId = null;
+                        result = await ClaudeRunner.RunAsync(new ClaudeTurnRequest
+                        {
+                            Prompt = req.Prompt, Images = req.Images, Model = req.Model, AppendSystemPrompt = req.AppendSystemPrompt,
+                            PermissionMode = req.PermissionMode, DisallowedTools = req.DisallowedTools, AddDirs = req.AddDirs,
+                            McpConfigPath = req.McpConfigPath, McpServers = req.McpServers, Env = req.Env
+                        }, state.Handle, cts.Token);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Tur hatası", ex);
+                    assistantMessage.Status = "error";
+                    // The exception text is scrubbed because it may repeat a secret that came through
+                    // the process output.
+                    assistantMessage.Error = state!.Scrub(ex.Message);
+                }
+                finally
+                {
+                    // Akış tamponunda kalan son görünür parçayı yaz
+                    if (state is not null && assistantMessage.Status != "done") state.FlushText();
+                    // The turn is removed from _running before the final save, so IsRunning turns
+                    // false even if the steps below throw.
+                    _running.TryRemove(convId, out _);
+                    // The MCP config and the secrets file exist only for the length of one turn and
+                    // are deleted whatever the outcome.
+                    if (mcpConfigPath is not null) { try { File.Delete(mcpConfigPath); } catch { } }
+                    IntegrationSecrets.Delete(integrationSecrets);
+                }
+
+                if (result is not null)
+                {
+                    if (!string.IsNullOrEmpty(result.SessionId)) conv.SessionId = result.SessionId;
+                    assistantMessage.CostUsd = result.CostUsd;
+                    assistantMessage.DurationMs = result.DurationMs;
+                    // TotalCostUsd adds up over every turn of the conversation. A turn with no
+                    // reported cost adds nothing.
+                    if (result.CostUsd is not null) conv.TotalCostUsd += result.CostUsd.Value;
+                    if (result.Cancelled) assistantMessage.Status = "cancelled";
+                    else if (result.IsError)
+                    {
+                        assistantMessage.Status = "error";
+                        assistantMessage.Error = state!.Scrub(ChatEngine.FriendlyError(result));
+                        // Hata metni akışta da geldiyse aynı metni ayrı blok olarak tekrar gösterme
+                        var lastB = assistantMessage.Blocks.LastOrDefault();
+                        // The last text block is removed only when it equals the scrubbed result text
+                        // word for word. Other streamed text is kept.
+                        if (lastB is not null && lastB.Type == "text" && !string.IsNullOrWhiteSpace(result.ResultText) &&
+                            string.Equals(lastB.Text?.Trim(), state.Scrub(result.ResultText).Trim(), StringComparison.Ordinal))
+                            assistantMessage.Blocks.RemoveAt(assistantMessage.Blocks.Count - 1);
+                    }
+                    else
+                    {
+                        assistantMessage.Status = "done";
+                        // Henüz hiçbir blok eklenmemişse (akış olayları gelmediyse) sonuç metnini yaz
+                        if (state.BlockCount == 0 && !string.IsNullOrWhiteSpace(result.ResultText))
+                            assistantMessage.Blocks.Add(new MessageBlock { Type = "text", Text = state.Scrub(result.ResultText) });
+                    }
+                }
+
+                // A tool that never got a result, for example because the turn was cancelled or
+                // failed, would otherwise stay "running" forever in the saved message.
+                foreach (var b in assistantMessage.Blocks.Where(b => b.Type == "tool" && b.ToolStatus == "running"))
+                    b.ToolStatus = "done";
+
+                // Yeni (veya değişmiş) çıktı dosyaları
+                foreach (var f in NewFiles(outbox, before))
+                {
+                    var att = Attachment.FromFile(f);
+                    assistantMessage.Attachments.Add(att);
+                    if (options.OnOutFile is not null)
+                    {
+                        // A failure to deliver one output file is logged, and the remaining files and
+                        // the final save still go ahead.
+                        try { await options.OnOutFile(conv, assistantMessage, att); }
+                        catch (Exception e) { Log.Error("Çıktı dosyası iletilemedi: " + f, e); }
+                    }
+                }
+
+                conv.UpdatedAt = DateTime.UtcNow;
+                ConversationStore.Save(conv);
+                Raise("turn.finished", convId, new JsonObject
+                {
+                    ["conversation"] = Json.ToNode(conv.ToSummary()),
+                    ["message"] = Json.ToNode(assistantMessage),
+                    ["clientRef"] = options.ClientRef
+                });
+
+                // Abonelik modunda, yanıttaki kullanım bilgisini gateway'e ileterek sunucu tarafı limiti ayarla
+                if (app.AuthMode == "jalnoro" && result?.RateLimitInfo is JsonObject rl)
+                    ReportUsage(convId, rl);
+
+                return assistantMessage;
             }
             finally
             {
-                // Akış tamponunda kalan son görünür parçayı yaz
-                if (state is not null && assistantMessage.Status != "done") state.FlushText();
-                // The turn is removed from _running before the final save, so IsRunning turns
-                // false even if the steps below throw.
+                // An attachment that cannot be copied or read, or a cancel, before the turn's own
+                // try must not leave the conversation marked running; removing twice is harmless.
                 _running.TryRemove(convId, out _);
-                // The MCP config and the secrets file exist only for the length of one turn and
-                // are deleted whatever the outcome.
-                if (mcpConfigPath is not null) { try { File.Delete(mcpConfigPath); } catch { } }
-                IntegrationSecrets.Delete(integrationSecrets);
             }
-
-            if (result is not null)
-            {
-                if (!string.IsNullOrEmpty(result.SessionId)) conv.SessionId = result.SessionId;
-                assistantMessage.CostUsd = result.CostUsd;
-                assistantMessage.DurationMs = result.DurationMs;
-                // TotalCostUsd adds up over every turn of the conversation. A turn with no
-                // reported cost adds nothing.
-                if (result.CostUsd is not null) conv.TotalCostUsd += result.CostUsd.Value;
-                if (result.Cancelled) assistantMessage.Status = "cancelled";
-                else if (result.IsError)
-                {
-                    assistantMessage.Status = "error";
-                    assistantMessage.Error = state!.Scrub(ChatEngine.FriendlyError(result));
-                    // Hata metni akışta da geldiyse aynı metni ayrı blok olarak tekrar gösterme
-                    var lastB = assistantMessage.Blocks.LastOrDefault();
-                    // The last text block is removed only when it equals the scrubbed result text
-                    // word for word. Other streamed text is kept.
-                    if (lastB is not null && lastB.Type == "text" && !string.IsNullOrWhiteSpace(result.ResultText) &&
-                        string.Equals(lastB.Text?.Trim(), state.Scrub(result.ResultText).Trim(), StringComparison.Ordinal))
-                        assistantMessage.Blocks.RemoveAt(assistantMessage.Blocks.Count - 1);
-                }
-                else
-                {
-                    assistantMessage.Status = "done";
-                    // Henüz hiçbir blok eklenmemişse (akış olayları gelmediyse) sonuç metnini yaz
-                    if (state.BlockCount == 0 && !string.IsNullOrWhiteSpace(result.ResultText))
-                        assistantMessage.Blocks.Add(new MessageBlock { Type = "text", Text = state.Scrub(result.ResultText) });
-                }
-            }
-
-            // A tool that never got a result, for example because the turn was cancelled or
-            // failed, would otherwise stay "running" forever in the saved message.
-            foreach (var b in assistantMessage.Blocks.Where(b => b.Type == "tool" && b.ToolStatus == "running"))
-                b.ToolStatus = "done";
-
-            // Yeni (veya değişmiş) çıktı dosyaları
-            foreach (var f in NewFiles(outbox, before))
-            {
-                var att = Attachment.FromFile(f);
-                assistantMessage.Attachments.Add(att);
-                if (options.OnOutFile is not null)
-                {
-                    // A failure to deliver one output file is logged, and the remaining files and
-                    // the final save still go ahead.
-                    try { await options.OnOutFile(conv, assistantMessage, att); }
-                    catch (Exception e) { Log.Error("Çıktı dosyası iletilemedi: " + f, e); }
-                }
-            }
-
-            conv.UpdatedAt = DateTime.UtcNow;
-            ConversationStore.Save(conv);
-            Raise("turn.finished", convId, new JsonObject
-            {
-                ["conversation"] = Json.ToNode(conv.ToSummary()),
-                ["message"] = Json.ToNode(assistantMessage),
-                ["clientRef"] = options.ClientRef
-            });
-
-            // Abonelik modunda, yanıttaki kullanım bilgisini gateway'e ileterek sunucu tarafı limiti ayarla
-            if (app.AuthMode == "jalnoro" && result?.RateLimitInfo is JsonObject rl)
-                ReportUsage(convId, rl);
-
-            return assistantMessage;
         }
     }
 

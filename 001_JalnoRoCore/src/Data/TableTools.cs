@@ -238,13 +238,13 @@ public static class TableTools
     {
         s = s.Trim();
         if (s.Length == 0) return null;
-        // Numbers are tried before dates. A value such as "2024" therefore becomes a number, not a
-        // date.
+        // Dates are tried before numbers, because Turkish number rules would read "13.05.2024" as
+        // 13052024. A value such as "2024" matches no date format and still becomes a number.
+        string[] fmts = ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "dd.MM.yyyy", "dd.MM.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss", "dd/MM/yyyy"];
+        if (DateTime.TryParseExact(s, fmts, Inv, System.Globalization.DateTimeStyles.None, out var dt)) return dt;
         if (trDecimal ? double.TryParse(s, System.Globalization.NumberStyles.Number, Tr, out var d)
                       : double.TryParse(s, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, Inv, out d))
             return d;
-        string[] fmts = ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "dd.MM.yyyy", "dd.MM.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss", "dd/MM/yyyy"];
-        if (DateTime.TryParseExact(s, fmts, Inv, System.Globalization.DateTimeStyles.None, out var dt)) return dt;
         return s;
     }
 

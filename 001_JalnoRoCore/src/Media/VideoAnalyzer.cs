@@ -34,6 +34,8 @@ public static class VideoAnalyzer
         string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fi.FullName.ToLowerInvariant() + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks))).Substring(0, 20).ToLowerInvariant();
         string dir = Path.Combine(CacheRoot, key);
         Directory.CreateDirectory(dir);
+        // Each use counts as a write, so the cleanup below never deletes the folder it returns.
+        Directory.SetLastWriteTimeUtc(dir, DateTime.UtcNow);
         Cleanup();
         return dir;
     }
@@ -230,7 +232,7 @@ public static class VideoAnalyzer
     public sealed record Sheet(string Path, List<double> Times);
 
     /// <summary>Kareleri (paralel) çıkar, zaman damgalı ızgaralara döşe.</summary>
-    static async Task<List<Sheet>> SheetsAsync(string file, Info info, List<double> times, string work, CancellationToken ct)
+    static async Task<List<Sheet>> SheetsAsync(string file, Info info, List<double> times, string work, int maxFrames, CancellationToken ct)
     {
         var (cols, rows, w, h) = Layout(info);
         string font = Font(work);
@@ -255,7 +257,9 @@ public static class VideoAnalyzer
             // The last, partial sheet shrinks its grid. For example, 5 frames with 3 columns tile
             // as 3×2 rather than 3×4.
             int r = (int)Math.Ceiling((double)count / cols), c = Math.Min(cols, count);
-            string name = $"sheet{sheets.Count + 1:00}.jpg";
+            // The frame count is in the name, so an overview cached for one count never shows the
+            // sheets made for another.
+            string name = $"sheet{maxFrames}-{sheets.Count + 1:00}.jpg";
             // -start_number selects this sheet's slice of f000… frames. nb_frames stops the tile
             // filter from waiting for a full grid.
             await Ff(new[] { "-start_number", start.ToString(Inv), "-framerate", "1", "-i", Path.Combine("f", "f%03d.jpg"), "-frames:v", "1", "-vf", $"tile={c}x{r}:nb_frames={count}:padding=6:margin=6:color=0x111111", "-q:v", "3", name }, work, ct, 120);
@@ -348,16 +352,16 @@ public static class VideoAnalyzer
                 // Sheet paths are rebuilt with the same per-sheet size and naming that SheetsAsync
                 // uses. If any image is missing, all sheets are regenerated from the saved times.
                 for (int s = 0; s * pper < times.Count; s++)
-                    sheets.Add(new Sheet(Path.Combine(work, $"sheet{s + 1:00}.jpg"), times.Skip(s * pper).Take(pper).ToList()));
+                    sheets.Add(new Sheet(Path.Combine(work, $"sheet{maxFrames}-{s + 1:00}.jpg"), times.Skip(s * pper).Take(pper).ToList()));
                 // The cache is treated as a partial hit: saved times are reused without resampling
                 // the video.
-                if (sheets.Any(s => !File.Exists(s.Path))) sheets = await SheetsAsync(file, info, times, work, ct);
+                if (sheets.Any(s => !File.Exists(s.Path))) sheets = await SheetsAsync(file, info, times, work, maxFrames, ct);
             }
         }
         if (times == null)
         {
             times = Select(await SampleAsync(file, info, work, ct), info.Duration, maxFrames);
-            sheets = await SheetsAsync(file, info, times, work, ct);
+            sheets = await SheetsAsync(file, info, times, work, maxFrames, ct);
             File.WriteAllText(key, string.Join(";", times.Select(F)));
         }
         string text = null, note = null;

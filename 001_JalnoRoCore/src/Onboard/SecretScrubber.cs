@@ -65,7 +65,7 @@ public sealed class SecretScrubber
     /// <summary>One scrubber per turn over the sensitive-keyed values of every item this turn's
     /// tools declared.</summary>
     public static SecretScrubber ForTurn(IEnumerable<IntegrationSecret?> items)
-        => new(items.SelectMany(i => i!.Values.Where(kv => IsSensitiveKey(kv.Key)).Select(kv => kv.Value)));
+        => new(items.SelectMany(i => i?.Values.Where(kv => IsSensitiveKey(kv.Key)).Select(kv => kv.Value) ?? []));
 
     /// <summary>Summary-only scrubber: every value itself plus its host when it is an absolute
     /// URL.</summary>

@@ -269,7 +269,7 @@ public sealed class RemoteScreenProxy : IDisposable
                     await _emit("screen.call", new JsonObject
                     {
                         ["sid"] = _sid, ["call"] = call, ["tool"] = tool, ["args"] = args.DeepClone(),
-                    });
+                    }).WaitAsync(p.Timer.Token);
                 }
                 catch (Exception ex)
                 {
