@@ -74,7 +74,7 @@ public static class CardRunner
         env["JALNORO_SECRETS"] = secretsPath ?? "";
         // Çıktı temizlemesi (§31.5): bilinen secret değerlerini maskele. The card's own secrets
         // are all masked, whatever their names.
-        var scrub = new SecretScrubber(cardSecrets.Values.Concat(integrationSecrets.SelectMany(i => i.Values.Where(kv => SecretScrubber.IsSensitiveKey(kv.Key)).Select(kv => kv.Value))));
+        var scrub = SecretScrubber.ForTurn(integrationSecrets, cardSecrets.Values);
         ProcessResult r;
         try
         {

@@ -63,9 +63,9 @@ public sealed class SecretScrubber
     public bool IsEmpty => _patterns.Length == 0;
 
     /// <summary>One scrubber per turn over the sensitive-keyed values of every item this turn's
-    /// tools declared.</summary>
-    public static SecretScrubber ForTurn(IEnumerable<IntegrationSecret?> items)
-        => new(items.SelectMany(i => i?.Values.Where(kv => IsSensitiveKey(kv.Key)).Select(kv => kv.Value) ?? []));
+    /// tools declared, plus any values that are secret whatever their names (a card's own).</summary>
+    public static SecretScrubber ForTurn(IEnumerable<IntegrationSecret?> items, IEnumerable<string>? alwaysSecret = null)
+        => new((alwaysSecret ?? []).Concat(items.SelectMany(i => i?.Values.Where(kv => IsSensitiveKey(kv.Key)).Select(kv => kv.Value) ?? [])));
 
     /// <summary>Summary-only scrubber: every value itself plus its host when it is an absolute
     /// URL.</summary>
